@@ -1,0 +1,8 @@
+namespace RendaTro.UI
+{
+    public enum OverlayMode
+    {
+        InPlace,
+        Thumbnail
+    }
+}
