@@ -14,7 +14,6 @@ using RendaTro.Interop;
 using SimHub.Plugins;
 using Newtonsoft.Json;
 using System.Linq;
-using RendaTro.Windows;
 using System.Windows;
 using System.Threading;
 using System.Windows.Threading;

@@ -188,7 +188,7 @@ namespace RendaTro
                     // The user-triggered retake: takes the output back and re-applies the layout.
                     SimuLight.RefreshLamps();
                     SimuLight.SetTakeover(true);
-                    UpdateImmersionLayout(force: true);
+                    UpdateImmersionLayout(true);
                     UpdateUniformGroups();
                     UpdateInteriorGroups();
                     _healthCheckUtc = DateTime.MinValue;
@@ -251,7 +251,7 @@ namespace RendaTro
 
             SimuLight.RefreshLamps();
             SimuLight.SetTakeover(true);
-            UpdateImmersionLayout(force: true);
+            UpdateImmersionLayout(true);
             UpdateUniformGroups();
             UpdateInteriorGroups();
 

@@ -75,6 +75,52 @@ namespace RendaTro
         public IReadOnlyList<RigIssue> HealthIssues { get; private set; } = new List<RigIssue>();
         private readonly object _captureShapeLock = new object();
 
+        // Capture frame size, screens and revision, under _captureShapeLock.
+        private int _captureFrameW, _captureFrameH, _captureShapeRevision;
+        private string _captureScreens;
+        // Set on the capture thread, consumed by ApplyCaptureShapeChange in DataUpdate.
+        private volatile bool _captureShapePending;
+        private bool _captureScreensStamped;
+        private const double CaptureAspectTolerance = 0.02;
+        // Screens of the held Auto FX picture, under _afxShotLock.
+        private string _afxShotScreens;
+
+        // Capture layout follow and re-align.
+        private ScreenShape _layoutCandidate;
+        private DateTime _layoutCandidateSinceUtc;
+        private volatile bool _layoutWillFollow;
+        private volatile bool _layoutRealignInFlight;
+        private string _layoutOtherLogSig;
+        private string _layoutErrorLogged;
+        private volatile LayoutProbe _layoutLastProbe;
+        private List<MonitorInfo> _layoutBaselineScreens;
+        private volatile CaptureRealignNotice _captureRealign;
+        private int _captureRealignSeq;
+
+        // What DataUpdate last saw from SimHub; the settings page reads it.
+        private volatile bool _simHubDataLive;
+        private volatile string _simHubGameName;
+        public bool SimHubDataLive => _simHubDataLive;
+        public string SimHubGameName => _simHubGameName;
+
+        private int _uiCaptureRunning;
+
+        // Update check and one-click install.
+        private IReadOnlyList<RendaTro.Updates.ReleaseInfo> _embeddedReleases;
+        private RendaTro.Updates.UpdateChecker _updates;
+        private RendaTro.Updates.UpdateInstaller _installer;
+
+        // SimHub dashboards.
+        private volatile IDashboardsAdapter _dashAdapter;
+        private DashHost _dashHost;
+        private volatile DashInstaller _dashInstaller;
+        private volatile DashboardsService _dashService;
+        private System.Threading.CancellationTokenSource _dashStop;
+        private volatile DashCapabilities _dashCaps;
+        private const int DashProbeFirstDelayMs = 3000;
+        private const int DashProbeRetryMs = 2000;
+        private const int DashProbeTries = 15;
+
         /// <summary>
         /// One zone per key in FxZoneKeys (L, C, R), so the array length must stay equal to that
         /// list's length.
@@ -148,7 +194,7 @@ namespace RendaTro
         /// Reads _licence into a local once so the null checks and the read use the same object.
         /// Returns null when there is no licence or no snapshot yet.
         /// </summary>
-        private string nd()
+        private string Licence_State()
         {
             LicenceClient licence = _licence;
             return (licence?.Snapshot)?.State.ToString();

@@ -558,6 +558,10 @@ namespace RendaTro
             AttachDeckProperties();
             StartDeckBridge();
 
+            // Update check and dashboards (End disposes / stops both)
+            StartUpdateCheck();
+            StartDashboards();
+
             // Apply settings
             SimuLight.SetSavedRegions(ToRegionInfos(Settings.Regions));
             SimuLight.SetColorParams(Settings.Color);
@@ -630,29 +634,6 @@ namespace RendaTro
             r = (byte)((s0 >> 16 & 0xFF) + ((s1 >> 16 & 0xFF) - (s0 >> 16 & 0xFF)) * f);
             g = (byte)((s0 >> 8 & 0xFF) + ((s1 >> 8 & 0xFF) - (s0 >> 8 & 0xFF)) * f);
             b = (byte)((s0 & 0xFF) + ((s1 & 0xFF) - (s0 & 0xFF)) * f);
-        }
-
-        private void PushTestSweep()
-        {
-            var regs = SimuLight.GetRegions();
-            if (regs == null || regs.Count == 0) return;
-            // Spatial gradient: stripe colour by each light's left..right position, then top..bottom.
-            var ordered = regs
-                .OrderBy(r => r.RX + r.RW / 2.0)
-                .ThenBy(r => r.RY + r.RH / 2.0)
-                .ToList();
-            double clock = System.Environment.TickCount / 1000.0;
-            double level = TestSweepLevel * (0.91 + 0.09 * System.Math.Sin(2 * System.Math.PI * clock / 3.4));
-            var tints = new List<RendaTro.Interop.SegmentColor>(ordered.Count);
-            for (int i = 0; i < ordered.Count; i++)
-            {
-                double u = ordered.Count == 1 ? 0.5 : (double)i / (ordered.Count - 1);
-                u = (u * 2.0 + clock / 14.0) % 1.0;
-                byte r, g, b; SweepColor(u < 0.5 ? u * 2.0 : (1 - u) * 2.0, out r, out g, out b);
-                tints.Add(new RendaTro.Interop.SegmentColor(ordered[i].TargetId,
-                    (byte)(r * level), (byte)(g * level), (byte)(b * level)));
-            }
-            SimuLight.PushColors(tints);
         }
     }
 }

@@ -225,7 +225,7 @@ namespace RendaTro
                 // Take over the SimuLight hardware so this plugin drives the lights.
                 SimuLight.SetTakeover(true);
                 // layout FIRST, then uniform groups, then interior sample boxes.
-                UpdateImmersionLayout(forceLog: true);
+                UpdateImmersionLayout(true);
                 UpdateUniformGroups();
                 UpdateInteriorGroups();
                 // Do not start driving lights while the test pattern is active.
@@ -283,7 +283,7 @@ namespace RendaTro
             // SetEnabled uses.
             SimHub.Plugins.IPluginExtensions.SaveCommonSettings<RendaTroSettings>(this, "GeneralSettings", Settings);
             // rebuild the layout (and groups) when membership changes live.
-            UpdateImmersionLayout(forceLog: true);
+            UpdateImmersionLayout(true);
             UpdateUniformGroups();
             UpdateInteriorGroups();
         }
@@ -319,7 +319,7 @@ namespace RendaTro
             // Saves the whole settings object, then rebuilds the layout so moved placements take
             // effect at once.
             SimHub.Plugins.IPluginExtensions.SaveCommonSettings<RendaTroSettings>(this, "GeneralSettings", Settings);
-            UpdateImmersionLayout(forceLog: true);
+            UpdateImmersionLayout(true);
         }
 
         /// <summary>

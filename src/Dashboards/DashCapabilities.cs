@@ -77,6 +77,38 @@ namespace RendaTro.Dashboards
         }
     }
 
+    /// <summary>How a new monitor device gets made, as the probe chose it.</summary>
+    internal enum DashCreatePath { None, Internal, Public, Fallback }
+
+    /// <summary>One dashboard as Dash Studio lists it; Error says why it could not be read.</summary>
+    internal sealed class DashListing
+    {
+        public string Code { get; set; }
+        public string Error { get; set; }
+        public bool Listed { get; set; }
+        public string Path { get; set; }
+        public string Title { get; set; }
+        public string Author { get; set; }
+        public string Version { get; set; }
+        public string RenderMode { get; set; }
+        public string Renderer { get; set; }
+    }
+
+    /// <summary>One window opened without a device, and why it closed once it has.</summary>
+    internal sealed class DashWindow
+    {
+        public string Key { get; set; }
+        public string Code { get; set; }
+        public string ScreenKey { get; set; }
+        public bool Open { get; set; }
+        public string ClosedBecause { get; set; }
+
+        public DashWindow Copy()
+        {
+            return (DashWindow)MemberwiseClone();
+        }
+    }
+
     /// <summary>One device as SimHub reports it.</summary>
     internal sealed class DashDevice
     {

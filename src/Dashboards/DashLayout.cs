@@ -74,6 +74,9 @@ namespace RendaTro.Dashboards {
         public bool Game { get; set; }
     }
 
+    /// <summary>How much a layout finding matters.</summary>
+    internal enum DashSeverity { Ok, Info, Warning, Error }
+
     /// <summary>
     /// Kind is a fixed code such as "missing" or "row-order", and Text is the sentence shown to the
     /// user.

@@ -161,7 +161,7 @@ namespace RendaTro.Dashboards
             if (on)
             {
                 // The dashboard is paused because its screen is the game's screen.
-                if (state?.Applied?["Paused"] == true)
+                if (((bool?)state?.Applied?["Paused"]).GetValueOrDefault())
                 {
                     card.Status = "Paused · the game is on its screen now";
                     card.Chip = "Pick another screen";
@@ -351,7 +351,7 @@ namespace RendaTro.Dashboards
                         Id = id,
                         Label = DashScreenId.Describe(s),
                         Role = game.Contains(s.Key ?? "") ? DashScreenRole.Game
-                             : s.IsPrimary ? DashScreenRole.Primary : DashScreenRole.Free,
+                             : s.IsPrimary ? DashScreenRole.Main : DashScreenRole.Free,
                         X = s.X, Y = s.Y, Width = s.Width, Height = s.Height,
                         UsedBy = usedBy,
                     };
@@ -444,6 +444,12 @@ namespace RendaTro.Dashboards
         /// <summary>A caution about the screen: the main Windows screen, or the game's.</summary>
         public string Warning { get; set; }
     }
+
+    /// <summary>What one screen is to the page: the game's, Windows' main screen, or free.</summary>
+    internal enum DashScreenRole { Game, Main, Free }
+
+    /// <summary>What keeps a card's dashboard from opening where it should.</summary>
+    internal enum DashCardProblem { None, GameOnScreen, ScreenMissing, NoFreeScreen }
 
     internal sealed class DashScreenOption
     {

@@ -7,6 +7,16 @@ using System;
 
 namespace RendaTro.Dashboards
 {
+    /// <summary>The game's status flags for one update, as the gate reads them.</summary>
+    internal struct DashSessionState
+    {
+        public bool GameRunning { get; set; }
+        public bool InMenu { get; set; }
+        public bool Paused { get; set; }
+        public bool Replay { get; set; }
+        public bool Spectating { get; set; }
+    }
+
     /// <summary>
     /// True while the driver is on track: a game is running, not in its menu,
     /// not a replay and not spectating. The gate opens once that has held for

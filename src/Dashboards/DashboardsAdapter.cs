@@ -1143,7 +1143,7 @@ namespace RendaTro.Dashboards
             plugin.SaveSettings();
             Log(string.Format(
                 "Dashboards: added \"{0}\" showing \"{1}\" on {2}, opens {3}{4}, via the {5} path",
-                spec.Name, spec.Code, DashScreens.Text(spec.Screen), StartText(spec.Start),
+                spec.Name, spec.Code, DashScreenId.Describe(spec.Screen), StartText(spec.Start),
                 spec.Enabled ? string.Empty : " (off)", path));
             return DashResult.Done("added via the " + path + " path");
         }
@@ -1300,7 +1300,7 @@ namespace RendaTro.Dashboards
             string done = string.Join(", ", changes);
             Log(string.Format(
                 "Dashboards: updated \"{0}\" ({1}): \"{2}\" on {3}, opens {4}",
-                spec.Name, done, spec.Code, DashScreens.Text(spec.Screen), StartText(spec.Start)));
+                spec.Name, done, spec.Code, DashScreenId.Describe(spec.Screen), StartText(spec.Start)));
             return DashResult.Done("updated: " + done);
         }
 
@@ -1701,7 +1701,7 @@ namespace RendaTro.Dashboards
                     : null;
                 // Example: GameStarting gives Game and GameStarted gives SimHub. ComputedCondition
                 // with an expression containing Dashboards.OnTrack gives OnTrack. Any other
-                // expression, another mode, or no readable mode gives Custom.
+                // expression, another mode, or no readable mode gives Other.
                 d.Start = savedStart == DashStartMode.GameStarting
                     ? DashStart.Game
                     : savedStart == DashStartMode.GameStarted
@@ -1710,7 +1710,7 @@ namespace RendaTro.Dashboards
                             && d.OpenWhen != null && d.OpenWhen.IndexOf("Dashboards.OnTrack", StringComparison.Ordinal) >= 0
                                 ? DashStart.OnTrack
                                 // An expression that is not the addon's own says "change it in Dash Studio".
-                                : DashStart.Custom;
+                                : DashStart.Other;
                 d.ByScreen = ReadEnum<TargetLocationMode>(json["TargetLocationMode"]) == TargetLocationMode.Monitor;
                 // The saved screen is kept as compact JSON, the same form SaveScreenAsync answers.
                 d.SavedScreen = json["TargetMonitor"]?.ToString(Formatting.None);

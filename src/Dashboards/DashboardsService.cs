@@ -16,7 +16,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RendaTro.Interop;
-using RendaTro.Settings;
 using Newtonsoft.Json.Linq;
 
 namespace RendaTro.Dashboards
@@ -139,7 +138,7 @@ namespace RendaTro.Dashboards
                 // it is.
                 IReadOnlyList<DashLayoutFinding> found = DashLayoutCheck.Compare(state.Layout, now, away);
                 // First setup, and again once nothing but information was found: the layout is kept as it is now.
-                if (state.Layout == null || !found.Any(f => f.Severity != DashLayoutSeverity.Info && f.Kind != "dash-on-game"))
+                if (state.Layout == null || !found.Any(f => f.Severity != DashSeverity.Info && f.Kind != "dash-on-game"))
                 {
                     // Saved only on the first setup or when every finding is Info or dash-on-game.
                     // Any other finding leaves the old layout saved, so it is reported again at

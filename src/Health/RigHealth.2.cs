@@ -32,6 +32,13 @@ namespace RendaTro.Health
         public bool AutoRefit { get; set; }
         public string Routing { get; set; }
         public IReadOnlyList<string> Covering { get; set; }
+        public OtherOutputsProbe OtherOutputs { get; set; }
+        public bool KeepControl { get; set; }
+        public int RecentRetakes { get; set; }
+        public IReadOnlyList<string> ScreenLayout { get; set; }
+        public bool LayoutWillFollow { get; set; }
+        public string LayoutKeptFor { get; set; }
+        public IReadOnlyList<RigIssue> Dashboards { get; set; }
         public double SecondsSinceCaptureChange { get; set; }
         public double SecondsWithoutPicture { get; set; }
     }

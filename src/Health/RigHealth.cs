@@ -6,7 +6,8 @@ namespace RendaTro.Health
     public enum RigSeverity
     {
         Warning,
-        Error
+        Error,
+        Info
     }
 
     public enum ScreenShape

@@ -10,19 +10,17 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using GameReaderCommon;
-using SimHub;
+using Logging = SimHub.Logging;
 using SimHub.Plugins;
 using SimHub.Plugins.DataPlugins.RGBDriver;
 using SimHub.Plugins.DataPlugins.RGBDriver.LedsContainers;
 using SimHub.Plugins.DataPlugins.RGBDriver.LedsContainers.Base;
 using SimHub.Plugins.DataPlugins.RGBDriver.Settings;
-using SimHub.Plugins.DataPlugins.RGBDriver.Structs.UDPLeds;
 using SimHub.Plugins.OutputPlugins.GraphicalDash;
 using SimHub.Plugins.SimuLight;
 using SimHub.Plugins.SimuLight.Models;
 using WoteverCommon;
 using HubCfg = SimHub.Plugins.SimuLight.Config;
-using HubWin = SimHub.Plugins.SimuLight.Windows;
 
 namespace RendaTro.Interop
 {

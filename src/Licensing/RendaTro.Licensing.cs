@@ -32,7 +32,7 @@ namespace RendaTro.Licensing
         public const int BootstrapMinutes = 10;
 
         /// <summary>
-        /// Servers() returns this same array.
+        /// Servers() returns this same array unless SAFX_LICENCE_SERVER names another server.
         /// </summary>
         public static readonly string[] ServerBases = new[]
         {
@@ -63,7 +63,15 @@ namespace RendaTro.Licensing
         public const string LostKeyUrl = SiteUrl + "/key";
         public const string DownloadUrl = SiteUrl + "/download";
 
-        public static string[] Servers() => ServerBases;
+        // The SAFX_LICENCE_SERVER environment variable replaces the ServerBases list for
+        // this process only.
+        public static string[] Servers()
+        {
+            var env = System.Environment.GetEnvironmentVariable("SAFX_LICENCE_SERVER");
+            return string.IsNullOrWhiteSpace(env)
+                ? ServerBases
+                : new[] { env.Trim().TrimEnd('/') };
+        }
 
         // Auto-update: one shared URL for every channel - the website file
         // /downloads/latest.json.
@@ -312,7 +320,9 @@ namespace RendaTro.Licensing
             {
                 try
                 {
-                    using (var rsa = new RSACng())
+                    // RSA.Create() rather than RSACng, which Mono does not implement: the same
+                    // check with the same pinned keys.
+                    using (var rsa = RSA.Create())
                     {
                         rsa.ImportParameters(ParseXmlKey(keyXml));
                         // RSASSA-PKCS1-v1_5 with SHA-256.

@@ -183,7 +183,7 @@ namespace RendaTro.UI
             double l = b.Left / _dpiX, t = b.Top / _dpiY;
             double w = b.Width / _dpiX, h = b.Height / _dpiY;
 
-            if (_mode == OverlayMode.Wash)
+            if (_mode == OverlayMode.InPlace)
             {
                 Left = l; Top = t; Width = w; Height = h;
                 _label.FontSize = 14;
@@ -317,10 +317,10 @@ namespace RendaTro.UI
 
             // The floor of 1 degree keeps the division below away from zero.
             double fov = Math.Max(1.0, s.FovDeg);
-            double dotSize = (_mode == OverlayMode.Wash) ? 13 : 7;
+            double dotSize = (_mode == OverlayMode.InPlace) ? 13 : 7;
 
             // Markers sit along the bottom of the view at their azimuth.
-            double bottomMargin = (_mode == OverlayMode.Wash) ? 36 : 16;
+            double bottomMargin = (_mode == OverlayMode.InPlace) ? 36 : 16;
             double y = vh - bottomMargin;
 
             foreach (OverlayBar bar in bars)
@@ -336,7 +336,7 @@ namespace RendaTro.UI
                     Width = dotSize * 2, Height = dotSize * 2,
                     Fill = new SolidColorBrush(Color.FromRgb(bar.R, bar.G, bar.B)),
                     Stroke = Brushes.White,
-                    StrokeThickness = (_mode == OverlayMode.Wash) ? 2 : 1,
+                    StrokeThickness = (_mode == OverlayMode.InPlace) ? 2 : 1,
                     IsHitTestVisible = false,
                 };
                 // dotSize is a radius and the ellipse is twice that across, so offsetting by

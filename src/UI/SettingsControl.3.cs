@@ -25,7 +25,7 @@ using RendaTro.Interop;
 
 namespace RendaTro.UI
 {
-    public partial class SettingsControl : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector
+    public partial class SettingsControl : System.Windows.Controls.UserControl
     {
         // Reconcile the Look tab's preset chip row with the current preset list without
         // re-cloning the chips when nothing has changed.
@@ -434,7 +434,7 @@ namespace RendaTro.UI
         {
             if (_zones.Count == 0 || key == null) return 0.5;
             // Zones are ranked by EffectIndex, and their ranks spread evenly from -60° to +60°.
-            List<RegionInfo> ordered = _zones.Values.Select((ZoneVisual z) => z.Info).OrderBy((RegionInfo r) => r.EffectIndex).ToList();
+            List<RendaTro.Interop.RegionInfo> ordered = _zones.Values.Select((ZoneVisual z) => z.Info).OrderBy((RendaTro.Interop.RegionInfo r) => r.EffectIndex).ToList();
             int n = ordered.Count;
             // A group id stands for its members; any other key stands for itself alone.
             List<string> members = _plugin.Settings.Groups?.FirstOrDefault((SegmentGroup g) => string.Equals(g.Id, key, StringComparison.OrdinalIgnoreCase))?.Members ?? new List<string> { key };

@@ -17,7 +17,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using RendaTro.Glow;
 using RendaTro.Interop;
 using SimHub.Plugins.Styles;
 

@@ -16,8 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 
-using RendaTro.Configuration;
-using RendaTro.Engine;
 using RendaTro.Interop;
 
 namespace RendaTro.UI {

@@ -21,11 +21,10 @@ using System.Windows.Shapes;
 using SimHub.Plugins;
 using SimHub.Plugins.Styles;
 using RendaTro.Interop;
-using RendaTro.Telemetry;
 
 namespace RendaTro.UI
 {
-    public partial class SettingsControl : UserControl, System.Windows.Markup.IComponentConnector
+    public partial class SettingsControl : UserControl
     {
         // ---------- overlay preview ----------
 

@@ -161,7 +161,7 @@ namespace RendaTro.UI {
         private void LibraryView(VehicleProfile p) {
             _libViewProfile = p;
             SelectLibraryRow(p);
-            ShowSavedShot(p, restoreControls: false);
+            ShowSavedShot(p, fromLastSession: false);
             GoToAdvanced("Learning");
         }
 
@@ -361,7 +361,7 @@ namespace RendaTro.UI {
                     // A null region list becomes empty, which makes RebuildLedStrip use its
                     // fallback palette.
                     var regions = _plugin.SimuLight.GetRegions()
-                        ?? new List<RegionInfo>();
+                        ?? new List<RendaTro.Interop.RegionInfo>();
                     var ordered = regions     // sorted by region centre:
                         .OrderBy(r => r.RX + r.RW / 2.0)   // left to right,
                         .ThenBy(r => r.RY + r.RH / 2.0)    // then top to bottom.

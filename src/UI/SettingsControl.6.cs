@@ -17,7 +17,6 @@ using System.Windows.Media;
 using System.Windows.Input;
 using Microsoft.Win32;
 using WoteverCommon;
-using WoteverCommon.WPF.Styles;
 using RendaTro.Interop;
 
 namespace RendaTro.UI

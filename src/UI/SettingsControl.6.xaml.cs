@@ -19,7 +19,6 @@ using GameReaderCommon;
 using SimHub;
 using Newtonsoft.Json;
 using RendaTro;
-using RendaTro.FX;
 using RendaTro.Interop;
 
 namespace RendaTro.UI

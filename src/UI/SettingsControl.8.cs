@@ -406,7 +406,7 @@ namespace RendaTro.UI
             // plugin's running property.
             _plugin.Settings.OutputMode = mode;
             _plugin.OutputMode = mode;
-            _plugin.UpdateImmersionLayout(reapply: true);
+            _plugin.UpdateImmersionLayout(log: true);
             _plugin.PersistImmersion();
             // Live output is switched on only when the plugin is enabled and no test pattern is
             // showing.
@@ -556,7 +556,7 @@ namespace RendaTro.UI
             if (Math.Abs(p.BarFan - _lastBarFan) > 0.01)
             {
                 _lastBarFan = p.BarFan;
-                _plugin.UpdateImmersionLayout(reapply: true);
+                _plugin.UpdateImmersionLayout(log: true);
             }
             // Persistence is left to the restarted timer, as for the Classic sliders.
             _colorPersistTimer.Stop();
@@ -668,7 +668,7 @@ namespace RendaTro.UI
             if (Math.Abs(p.BarFan - _lastBarFan) > 0.01)
             {
                 _lastBarFan = p.BarFan;
-                _plugin.UpdateImmersionLayout(reapply: true);
+                _plugin.UpdateImmersionLayout(log: true);
             }
             _colorPersistTimer.Stop();
             _colorPersistTimer.Start();

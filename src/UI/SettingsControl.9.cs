@@ -21,7 +21,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using GameReaderCommon;
-using RendaTro.Capture;
 using RendaTro.Interop;
 using SimHub.Plugins;
 using Newtonsoft.Json;
@@ -33,7 +32,7 @@ using Color = System.Windows.Media.Color;
 
 namespace RendaTro.UI
 {
-    public partial class SettingsControl : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector
+    public partial class SettingsControl : System.Windows.Controls.UserControl
     {
         /// <summary>
         /// Copies the stored FOV inputs into the radios and boxes; with no stored inputs, a fresh
@@ -526,7 +525,7 @@ namespace RendaTro.UI
         /// expanded, then every zone in no group. The list is empty unless SimuLight has taken over
         /// the lights.
         /// </summary>
-        private List<(string Key, string Name, Color Col, List<string> Members)> BuildPlaceables()
+        private List<(string Key, string Label, Color Colour, List<string> HeadKeys)> BuildPlaceables()
         {
             List<(string, string, Color, List<string>)> list = new List<(string, string, Color, List<string>)>();
             if (!_plugin.SimuLight.IsTakenOver)
@@ -586,7 +585,7 @@ namespace RendaTro.UI
             {
                 TextBlock child = new TextBlock
                 {
-                    Text = place.Name,
+                    Text = place.Label,
                     Foreground = new SolidColorBrush(Color.FromRgb(233, 235, 240)),
                     FontSize = 10.0,
                     FontWeight = FontWeights.Bold,
@@ -595,7 +594,7 @@ namespace RendaTro.UI
                 };
                 Border border = new Border
                 {
-                    Background = new SolidColorBrush(Color.FromArgb(220, place.Col.R, place.Col.G, place.Col.B)),
+                    Background = new SolidColorBrush(Color.FromArgb(220, place.Colour.R, place.Colour.G, place.Colour.B)),
                     BorderBrush = new SolidColorBrush(Color.FromRgb(233, 235, 240)),
                     BorderThickness = new Thickness(1.0),
                     CornerRadius = new System.Windows.CornerRadius(9.0),
@@ -612,7 +611,7 @@ namespace RendaTro.UI
                 System.Windows.Controls.Panel.SetZIndex(border, 10);
                 Line line = new Line
                 {
-                    Stroke = new SolidColorBrush(Color.FromArgb(220, place.Col.R, place.Col.G, place.Col.B)),
+                    Stroke = new SolidColorBrush(Color.FromArgb(220, place.Colour.R, place.Colour.G, place.Colour.B)),
                     StrokeThickness = 2.0,
                     IsHitTestVisible = false
                 };
@@ -622,7 +621,7 @@ namespace RendaTro.UI
                     Width = 11.0,
                     Height = 11.0,
                     Fill = new SolidColorBrush(Color.FromRgb(233, 235, 240)),
-                    Stroke = new SolidColorBrush(Color.FromArgb(byte.MaxValue, place.Col.R, place.Col.G, place.Col.B)),
+                    Stroke = new SolidColorBrush(Color.FromArgb(byte.MaxValue, place.Colour.R, place.Colour.G, place.Colour.B)),
                     StrokeThickness = 2.0,
                     Cursor = System.Windows.Input.Cursors.Hand,
                     Tag = place.Key,
@@ -639,7 +638,7 @@ namespace RendaTro.UI
                 {
                     Key = place.Key,
                     Body = border,
-                    Members = place.Members,
+                    Members = place.HeadKeys,
                     Pointer = line,
                     RotHandle = ellipse
                 };

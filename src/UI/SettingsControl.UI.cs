@@ -114,10 +114,10 @@ namespace RendaTro.UI
 
         private void OverlayMode_Click(object sender, RoutedEventArgs e)
         {
-            // Only Thumbnail leads to FullScreen. Any other current mode goes to Thumbnail, so
+            // Only Thumbnail leads to InPlace. Any other current mode goes to Thumbnail, so
             // repeated clicks alternate between the two.
             var target = _plugin.OverlayModePref == OverlayMode.Thumbnail
-                ? OverlayMode.FullScreen : OverlayMode.Thumbnail;
+                ? OverlayMode.InPlace : OverlayMode.Thumbnail;
             _plugin.SetOverlayMode(target);
             UpdateOverlayButtons();
         }

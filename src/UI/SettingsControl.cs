@@ -17,7 +17,6 @@ using System.Windows.Threading;
 using RendaTro.Dashboards;
 using RendaTro.Dashboards.UI;
 using RendaTro.Interop;
-using RendaTro.Skins;
 using RendaTro.Updates;
 
 namespace RendaTro.UI
@@ -32,10 +31,8 @@ namespace RendaTro.UI
         /// every other timer declared without readonly.
         /// </summary>
         private DispatcherTimer _healthSoonTimer;
-        private bool _syncingKeepControl;
         private bool _licenceBusy;
         private bool _licenceKeyRevealed;
-        private DispatcherTimer _licenceResultTimer;
         private YourDashboardsView _dashView;
         private DashInstallView _dashInstallView;
         private int _basicDashTicks;

@@ -279,7 +279,7 @@ namespace RendaTro.UI
             LicenceSnapshot s = _plugin.LicenceStatus;
             // A missing snapshot, a licensed state or licensing switched off skips the refresh;
             // every other state asks the server again.
-            if (s != null && s.State != LicenceState.Licensed && s.State != LicenceState.Off)
+            if (s != null && s.State != LicenceState.Licensed && s.State != LicenceState.NotEnforced)
                 _plugin.RefreshLicence();
         }
 
@@ -327,7 +327,7 @@ namespace RendaTro.UI
 
             // With no snapshot or licensing off, the badge is hidden and the page shows a fixed
             // title plus the snapshot message, or empty text when the snapshot is null.
-            if (s == null || s.State == LicenceState.Off)
+            if (s == null || s.State == LicenceState.NotEnforced)
             {
                 HeaderLicenceBadge.Visibility = Visibility.Collapsed;
                 if (LicenceTitleText != null)

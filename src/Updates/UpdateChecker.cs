@@ -200,7 +200,7 @@ namespace RendaTro.Updates
         /// unreadable.
         /// </summary>
         private volatile ReleaseInfo _latest;
-        private volatile UpdateStatus _status = new UpdateStatus(UpdateOutcome.NeverChecked, null, null, false);
+        private volatile UpdateStatus _status = new UpdateStatus(UpdateOutcome.NotChecked, null, null, false);
         /// <summary>
         /// Holds the DateTime ticks of the last accepted press; it is accessed through Interlocked
         /// because a long is not read atomically on 32-bit.
@@ -771,7 +771,7 @@ namespace RendaTro.Updates
 
         /// <summary>
         /// True iff <paramref name="sigFile"/> holds a valid signature for
-        /// <paramref name="dll"/> and <paramref name="version"/>: RSACng verification with
+        /// <paramref name="dll"/> and <paramref name="version"/>: RSA verification with
         /// SHA-256 and PKCS#1 padding over <see cref="Payload"/>. <paramref name="sigFile"/>
         /// is the signature file's bytes, base64 text (surrounding whitespace is ignored).
         /// <paramref name="error"/> is what the block page shows, so it must be a sentence
@@ -803,7 +803,7 @@ namespace RendaTro.Updates
                 // Only Modulus and Exponent are read from the key XML. A missing element makes the
                 // cast yield null, and FromBase64String then throws into the catch below.
                 var x = System.Xml.Linq.XElement.Parse(publicKeyXml);
-                using (var rsa = new System.Security.Cryptography.RSACng())
+                using (var rsa = System.Security.Cryptography.RSA.Create())
                 {
                     rsa.ImportParameters(new System.Security.Cryptography.RSAParameters
                     {

@@ -202,6 +202,9 @@ namespace GameReaderCommon
     public class StatusDataBase
     {
         public double SpeedKmh { get; set; }
+        public string CarModel { get; set; }
+        public string TrackId { get; set; }
+        public string SessionTypeName { get; set; }
         public bool Spectating { get; set; }
         public int SpotterCarLeft { get; set; }
         public int SpotterCarRight { get; set; }
