@@ -26,7 +26,7 @@ namespace RendaTro.UI
     /// The LED preview as a click-through, topmost overlay window.
     ///
     /// Two modes:
-    ///   Wash      — covers the primary screen with the sampled cell grid,
+    ///   InPlace   — covers the primary screen with the sampled cell grid,
     ///               coloured by heat and faded by weight.
     ///   Thumbnail — a small view pinned near the top-left corner that shows
     ///               the captured screen frame tinted by the same heat ramp.
@@ -234,7 +234,7 @@ namespace RendaTro.UI
 
         /// <summary>
         /// Weight gates emission: cells below a low floor go dark (a faint
-        /// ghost in Wash mode, a dimmed photo in Thumbnail mode). Above the
+        /// ghost in InPlace mode, a dimmed photo in Thumbnail mode). Above the
         /// floor, the cell takes the heat colour, weighted by the cell's weight.
         /// </summary>
         private void Composite(OverlaySnapshot s)

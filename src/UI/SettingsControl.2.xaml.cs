@@ -111,7 +111,12 @@ namespace RendaTro.UI
             // _plugin is set before InitializeComponent, because XAML can raise change events
             // while it loads, and handlers that reach _plugin would otherwise meet a null.
             _plugin = plugin;
+            // The view is placed before the handlers are wired, so setting its ranges and first
+            // states raises nothing.
+            BuildView();
             InitializeComponent();
+            // The Raf* theme resources are defined before anything below looks one up.
+            ApplyVisualLanguage();
             // 66 ms works out to about 15 redraws a second of the LED preview and the AutoFX bar
             // dots.
             _previewTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(66) }; // ~15 fps: smooth enough, cheap
@@ -219,7 +224,6 @@ namespace RendaTro.UI
             RebuildLearningLibraryIfChanged(); // initial fill
             RebuildInteriorLampChips(); // initial fill
             ApplyUiMode();
-            ApplyVisualLanguage();
             RafFonts.LogOnce(TryFindResource("RafStencil") as System.Windows.Media.FontFamily);
             SyncEssentialsFromRaw();
             // The welcome overlay is handled last, so every control behind it already shows the

@@ -510,6 +510,14 @@ namespace RendaTro.UI
                     SetTokenBrush("RafTabActiveLine", "#E9A24A"); SetTokenBrush("RafTabActiveText", "#F2E9DC");
 
                 }
+                // The tokens read as a colour, a font and styles; the styles take their colours from
+                // the brush tokens by reference, so they follow each switch.
+                Resources["RafAccentColor"] = ((SolidColorBrush)Resources["RafAccent"]).Color;
+                Resources["RafStencil"] = new FontFamily("Bahnschrift");
+                SetTokenStyle("RafCap", typeof(TextBlock), new Setter(TextBlock.FontSizeProperty, 11.0), new Setter(TextBlock.FontWeightProperty, FontWeights.SemiBold), new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("RafLabel")));
+                SetTokenStyle("RafFieldDesc", typeof(TextBlock), new Setter(TextBlock.FontSizeProperty, 12.0), new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap), new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("RafTextDim")));
+                SetTokenStyle("RafPillText", typeof(TextBlock), new Setter(TextBlock.FontSizeProperty, 10.0), new Setter(TextBlock.FontWeightProperty, FontWeights.SemiBold), new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("RafTextDim")));
+                SetTokenStyle("RafPill", typeof(Border), new Setter(Border.BorderThicknessProperty, new Thickness(1)), new Setter(Border.CornerRadiusProperty, new CornerRadius(9)), new Setter(Border.PaddingProperty, new Thickness(8, 1, 8, 1)));
                 // The close band is shown only in the dark palette.
                 if (CloseBand != null) CloseBand.Visibility = light ? Visibility.Collapsed : Visibility.Visible;
                 // These three calls repaint everything that code painted with the old brush

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using RendaTro.Interop;
@@ -46,7 +45,7 @@ namespace BrilaZo.Tests
         private int[] Rgb(RegionInfo region)
         {
             string hex = _adapter.GetEffectColor(region.EffectIndex);
-            return new[] { 3, 5, 7 }.Select(i => int.Parse(hex.Substring(i, 2), NumberStyles.HexNumber)).ToArray();
+            return new[] { 3, 5, 7 }.Select(i => int.Parse(hex.Substring(i, 2), System.Globalization.NumberStyles.HexNumber)).ToArray();
         }
 
         private RegionInfo Left => _adapter.GetRegions().OrderBy(r => r.RX).First();
