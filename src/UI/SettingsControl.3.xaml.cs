@@ -518,6 +518,9 @@ namespace RendaTro.UI
                 SetTokenStyle("RafFieldDesc", typeof(TextBlock), new Setter(TextBlock.FontSizeProperty, 12.0), new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap), new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("RafTextDim")));
                 SetTokenStyle("RafPillText", typeof(TextBlock), new Setter(TextBlock.FontSizeProperty, 10.0), new Setter(TextBlock.FontWeightProperty, FontWeights.SemiBold), new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("RafTextDim")));
                 SetTokenStyle("RafPill", typeof(Border), new Setter(Border.BorderThicknessProperty, new Thickness(1)), new Setter(Border.CornerRadiusProperty, new CornerRadius(9)), new Setter(Border.PaddingProperty, new Thickness(8, 1, 8, 1)));
+                // The dashboard views' cards and primary buttons.
+                SetTokenStyle("RafCard", typeof(Border), new Setter(Border.BackgroundProperty, new DynamicResourceExtension("RafCardBg")), new Setter(Border.CornerRadiusProperty, new CornerRadius(6)), new Setter(Border.PaddingProperty, new Thickness(12)), new Setter(FrameworkElement.MarginProperty, new Thickness(0, 0, 0, 8)));
+                SetTokenStyle("RafPrimary", typeof(Button), new Setter(Control.BackgroundProperty, new DynamicResourceExtension("RafAccent")), new Setter(Control.ForegroundProperty, new DynamicResourceExtension("RafOnLight")));
                 // The close band is shown only in the dark palette.
                 if (CloseBand != null) CloseBand.Visibility = light ? Visibility.Collapsed : Visibility.Visible;
                 // These three calls repaint everything that code painted with the old brush
