@@ -107,11 +107,13 @@ namespace RendaTro
             if (pn.IndexOf(gn, StringComparison.OrdinalIgnoreCase) >= 0
                 || gn.IndexOf(pn, StringComparison.OrdinalIgnoreCase) >= 0) return true; // post-strip, the longer side contains the shorter
             string trimmed = TrimVariantSuffixes(pn);
-            // Probe both the stripped and the suffix-trimmed process name against the alias list.
+            // Probe both the stripped and the suffix-trimmed process name against the alias list;
+            // an alias ending in '*' matches as a prefix.
             if (FgGameProcessAliases.TryGetValue(gn, out string[] alias))
                 foreach (string a in alias)
                     if (string.Equals(a, pn, StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(a, trimmed, StringComparison.OrdinalIgnoreCase)) return true;
+                        || string.Equals(a, trimmed, StringComparison.OrdinalIgnoreCase)
+                        || a.EndsWith("*") && pn.StartsWith(a.TrimEnd('*'), StringComparison.OrdinalIgnoreCase)) return true;
             // Initialism of the process name's capitals and digits, matched against the game name.
             var cap = new System.Text.StringBuilder();
             foreach (char c in processName)

@@ -189,7 +189,7 @@ namespace RendaTro.Interop
         public string CaptureDiag { get; private set; }
         public string CaptureSourceStatus { get; private set; }
         public double NightLevel => _nightLevel;
-        public double SkyLevel => Clamp01(_skyLevel);
+        public double SkyLevel => _skyLevel;
         public IReadOnlyList<LampHandle> Lamps => _lamps;
         public int LedSlotCount => SlotCount;
         public string LedPropertyName => LedProperty;

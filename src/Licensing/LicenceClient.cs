@@ -128,7 +128,7 @@ namespace RendaTro.Licensing
                 lock (_lock)
                 {
                     _store.Key = null;
-                    _store.Token = null;
+                    _store.Token = "";      // not null: the first-start window stays closed
                     _claims = null;
                     _refusalCode = _refusalMessage = null;
                     _dirty = true;
