@@ -23,9 +23,8 @@ namespace SimHub.Plugins.SimuLight
         public SimuLightSettings Settings { get; set; } = new SimuLightSettings();
         /// <summary>The light devices (lamps, bars) Ambient Lights drives.</summary>
         public List<ILightDevice> Devices { get; } = new List<ILightDevice>();
-        /// <summary>How many times the settings were saved.</summary>
-        public int SaveCount { get; private set; }
-        public void SaveSettings() { SaveCount++; }
+        /// <summary>The host writes its settings to disk; the stand-in keeps them in memory.</summary>
+        public void SaveSettings() { }
     }
 
     public class SimuLightSettings

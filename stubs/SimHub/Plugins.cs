@@ -196,7 +196,6 @@ namespace GameReaderCommon
         public bool GameReplay { get; set; }
         public string GameName { get; set; }
         public StatusDataBase NewData { get; set; }
-        public StatusDataBase OldData { get; set; }
     }
 
     public class StatusDataBase
