@@ -198,7 +198,10 @@ namespace RendaTro.Interop
                 _savedRegions = new Dictionary<string, double[]>(StringComparer.OrdinalIgnoreCase);
                 foreach (var g in regions)
                     if (!string.IsNullOrEmpty(g.TargetId))
+                    {
                         _savedRegions[g.TargetId] = new[] { g.RX, g.RY, g.RW, g.RH };
+                        SetRegion(g.TargetId, g.RX, g.RY, g.RW, g.RH);
+                    }
             }
         }
 

@@ -69,6 +69,7 @@ namespace RendaTro.Licensing
             _path = storePath;
             _mid = MachineId.Compute(out _);
             _store = Load(storePath);
+            _store.LiveMs = Math.Max(0, _store.LiveMs);     // live time below zero, as an edited store may hold, counts as none
             _claims = Verify(_store.Token, null);
             _snapshot = Evaluate();
         }

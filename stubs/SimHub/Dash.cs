@@ -291,14 +291,13 @@ namespace SimHub.Plugins.OutputPlugins.GraphicalDash
         }
     }
 
-    /// <summary>A dashboard file loaded for running.</summary>
+    /// <summary>A dashboard file loaded for running (a file that isn't JSON fails to load).</summary>
     public class EditorModel
     {
-        public JObject Dashboard { get; private set; }
-
         public static EditorModel LoadFromFile(string path, bool flag, object options)
         {
-            return new EditorModel { Dashboard = JObject.Parse(File.ReadAllText(path)) };
+            JObject.Parse(File.ReadAllText(path));
+            return new EditorModel();
         }
 
         /// <summary>The stand-in draws nothing: the window is only shown and closed.</summary>
@@ -319,16 +318,16 @@ namespace SimHub.Plugins.OutputPlugins.GraphicalDash
     /// <summary>A dashboard's own window: shown, then closed once, saying why.</summary>
     public class DashWindowController
     {
-        public bool Shown { get; private set; }
+        private bool _shown;
 
         public event EventHandler<string> Closed;
 
-        public void Show() { Shown = true; }
+        public void Show() { _shown = true; }
 
         public void Close()
         {
-            if (!Shown) return;
-            Shown = false;
+            if (!_shown) return;
+            _shown = false;
             Closed?.Invoke(this, "closed");
         }
     }

@@ -10,23 +10,14 @@ using Newtonsoft.Json;
 
 namespace SimHub.Logging
 {
-    /// <summary>Stand-in for the host's log: lines go to the console and to <see cref="Lines"/>.</summary>
+    /// <summary>Stand-in for the host's log: lines go to the console.</summary>
     public static class Current
     {
-        public static readonly List<string> Lines = new List<string>();
-
-        private static void Write(string level, object message)
-        {
-            string line = level + " " + message;
-            lock (Lines) Lines.Add(line);
-            Console.Error.WriteLine(line);
-        }
+        private static void Write(string level, object message) => Console.Error.WriteLine(level + " " + message);
 
         public static void Info(object message) => Write("INFO", message);
         public static void Warn(object message) => Write("WARN", message);
         public static void Error(object message) => Write("ERROR", message);
-        public static void Error(object message, Exception ex) => Write("ERROR", message + " " + ex);
-        public static void Debug(object message) => Write("DEBUG", message);
     }
 }
 
@@ -87,10 +78,10 @@ namespace SimHub.Plugins
         /// <param name="storageFolder">Where common settings and storage files live (the host's PluginsData\Common).</param>
         public PluginManager(string storageFolder = null)
         {
-            StorageFolder = storageFolder ?? Path.Combine(Path.GetTempPath(), "SimHubStandIn", "Common");
+            _storageFolder = storageFolder ?? Path.Combine(Path.GetTempPath(), "SimHubStandIn", "Common");
         }
 
-        public string StorageFolder { get; }
+        private readonly string _storageFolder;
 
         /// <summary>The game SimHub is set to.</summary>
         public string GameName { get; set; }
@@ -101,8 +92,8 @@ namespace SimHub.Plugins
 
         public string GetCommonStoragePath(params string[] parts)
         {
-            Directory.CreateDirectory(StorageFolder);
-            return Path.Combine(new[] { StorageFolder }.Concat(parts ?? new string[0]).ToArray());
+            Directory.CreateDirectory(_storageFolder);
+            return Path.Combine(new[] { _storageFolder }.Concat(parts ?? new string[0]).ToArray());
         }
 
         public IEnumerable<string> GetAllPropertiesNames()
@@ -117,27 +108,10 @@ namespace SimHub.Plugins
                 if (name == null || !Properties.TryGetValue(name, out read)) return null;
             return read();
         }
-
-        /// <summary>Runs an action as a mapped button press (and release) would.</summary>
-        public bool TriggerAction(string name)
-        {
-            Tuple<Action<PluginManager, string>, Action<PluginManager, string>> act;
-            lock (Actions)
-                if (!Actions.TryGetValue(name, out act)) return false;
-            act.Item1?.Invoke(this, name);
-            act.Item2?.Invoke(this, name);
-            return true;
-        }
     }
 
     public static class IPluginExtensions
     {
-        private static string PluginName(IPlugin plugin)
-        {
-            var attr = (PluginNameAttribute)Attribute.GetCustomAttribute(plugin.GetType(), typeof(PluginNameAttribute));
-            return attr?.Name ?? plugin.GetType().Name;
-        }
-
         private static PluginManager Manager(IPlugin plugin)
             => plugin.PluginManager ?? throw new InvalidOperationException("The plug-in has no PluginManager yet.");
 
@@ -159,7 +133,7 @@ namespace SimHub.Plugins
         }
 
         private static string SettingsPath(IPlugin plugin, string key)
-            => Manager(plugin).GetCommonStoragePath(PluginName(plugin) + "." + key + ".json");
+            => Manager(plugin).GetCommonStoragePath(plugin.GetType().Name + "." + key + ".json");
 
         public static T ReadCommonSettings<T>(this IPlugin plugin, string settingsName, Func<T> valueFactory)
         {

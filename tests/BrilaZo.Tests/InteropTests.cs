@@ -124,6 +124,16 @@ namespace BrilaZo.Tests
         }
 
         [Fact]
+        public void SavedRegionsArrivingAfterTheLampsReachTheirSegment()
+        {
+            string left = Left.TargetId, right = Right.TargetId;
+            _adapter.SetSavedRegions(new[] { new RegionInfo { TargetId = left, RX = 0.30, RY = 0.20, RW = 0.15, RH = 0.40 } });
+            var regions = _adapter.GetRegions().ToDictionary(r => r.TargetId);
+            Assert.Equal(new[] { 0.30, 0.20, 0.15, 0.40 }, new[] { regions[left].RX, regions[left].RY, regions[left].RW, regions[left].RH });
+            Assert.Equal(new[] { 0.5, 0.0, 0.5, 1.0 }, new[] { regions[right].RX, regions[right].RY, regions[right].RW, regions[right].RH });
+        }
+
+        [Fact]
         public void WithoutTheLightsModuleTheAdapterSaysSoAndDoesNotThrow()
         {
             var adapter = new SimuLightAdapter(new PluginManager(Path.Combine(Path.GetTempPath(), "brilazo-interop-none")));

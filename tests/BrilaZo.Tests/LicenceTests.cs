@@ -104,6 +104,15 @@ namespace BrilaZo.Tests
                 Assert.Equal(LicenceState.Unverified, lic.Snapshot.State);
                 Assert.False(lic.AllowsOutput);
             }
+
+            // Live time below zero, as an edited store may hold, allows no more than a fresh store.
+            File.WriteAllText(store, "{\"LiveMs\":-6000000000}");
+            using (var lic = new LicenceClient(store))
+            {
+                Assert.Equal(0, lic.Snapshot.MinutesUsed);
+                lic.AddLiveTime(LicenceConfig.BootstrapMinutes * 60000);
+                Assert.False(lic.AllowsOutput);
+            }
         }
     }
 }
