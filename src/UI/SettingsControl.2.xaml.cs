@@ -177,6 +177,8 @@ namespace RendaTro.UI
                 // exactly one subscription instead of stacking duplicates.
                 _plugin.CaptureRealignChanged -= OnCaptureRealignChanged;
                 _plugin.CaptureRealignChanged += OnCaptureRealignChanged;
+                _plugin.EnabledChanged -= OnPluginEnabledChanged;
+                _plugin.EnabledChanged += OnPluginEnabledChanged;
             };
             Unloaded += (s, e) =>
             {

@@ -35,6 +35,11 @@ namespace RendaTro.UI
             SkinConsoleSeg.Tag = "Console"; SkinCardsSeg.Tag = "Cards";
             HeaderMenuPopup.PlacementTarget = HeaderMenuButton;
             HeaderMenuPopup.StaysOpen = false;
+            // A press on ☰ while the menu is open closes it; the release that follows must not open it again.
+            bool menuClosedOnButton = false;
+            HeaderMenuPopup.Closed += (s, e) => menuClosedOnButton = Mouse.LeftButton == MouseButtonState.Pressed
+                && new Rect(HeaderMenuButton.RenderSize).Contains(Mouse.GetPosition(HeaderMenuButton));
+            HeaderMenuButton.PreviewMouseLeftButtonUp += (s, e) => { e.Handled = menuClosedOnButton; menuClosedOnButton = false; };
             var menu = new Border { Padding = new Thickness(8), Child = VCol(
                 VRow(VTap(ThemeDarkSeg, VSay(ThemeDarkText, "Dark")), VTap(ThemeLightSeg, VSay(ThemeLightText, "Light"))),
                 VCap(LiveToggle, "Live output"), VTap(HeaderMenuSetupItem, VText("Guided setup…")),
@@ -121,7 +126,7 @@ namespace RendaTro.UI
                 VRow(VCap(FovUnitCm, "cm"), VCap(FovUnitMm, "mm"), VCap(FovUnitIn, "in")),
                 VRow(FovWidthLabel, FovWidthBox), VRow(FovDistanceLabel, FovDistanceBox), FovAngleRow, FovAngleModeRow, FovRadiusRow,
                 VCap(FovComputeButton, "Compute FOV"), FovCalcResult);
-            VFill(ScreenFrameHost, ScreenFrameImage, ScreenZoneCanvas, ScreenNoFrameText);
+            VFill(ScreenFrameHost, ScreenFrameImage, ScreenZoneCanvas, VSay(ScreenNoFrameText, "Waiting for a picture of your screen — it appears once SimHub captures a frame."));
             ScreenFrameBorder.Child = ScreenFrameHost;
             ScreenRailCanvas.Height = 40;
             VFill(ScreenSelActions, ScreenGroupNameBox, VCap(ScreenCombineButton, "Combine"), VCap(ScreenFlashButton, "Flash"), VCap(ScreenClearButton, "Clear"));
@@ -182,7 +187,7 @@ namespace RendaTro.UI
             AfxAdvSamplingExpander.Content = VCol(VRow(VCap(AfxRegionInteriorToggle, "Interior"), VCap(AfxRegionWindowsToggle, "Windows"), VCap(AfxRegionWholeToggle, "Whole")),
                 VDial("Sensitivity", AfxReactivitySlider, AfxReactivityValue, Scale01.ReactivityMin, Scale01.ReactivityDef, Scale01.ReactivityMax),
                 VCap(AfxFitBarsToggle, "Fit bars to the screen"));
-            VFill(PreviewHost, PreviewImage, ZoneCanvas, NoFrameText);
+            VFill(PreviewHost, PreviewImage, ZoneCanvas, VSay(NoFrameText, "Waiting for a captured frame — the preview appears by itself."));
             ZoneCanvas.Focusable = true;
             VFill(NumericPanel, VText("X"), NumX, VText("Y"), NumY, VText("W"), NumW, VText("H"), NumH, VCap(NumApply, "Apply"));
             ArmBannerBorder.Child = ArmBanner;
@@ -235,7 +240,8 @@ namespace RendaTro.UI
                 img.Stretch = Stretch.Fill;
             GlassHost.Height = 240;
             GlassHostAuto.Height = 200;
-            VFill(GlassHost, GlassFrameImage, GlassOverlayImage, GlassHeatImage, GlassInput, GlassZoneCanvas, GlassNoFrame);
+            VFill(GlassHost, GlassFrameImage, GlassOverlayImage, GlassHeatImage, GlassZoneCanvas, GlassInput,
+                VSay(GlassNoFrame, "No frame yet — drive a moment, then press Freeze frame."));
             VFill(GlassHostAuto, GlassFrameImageAuto, GlassAutoOverlayImage);
             GlassHostAutoBorder.Child = GlassHostAuto;
             GlassHeatLegend.Child = VText("Heat: brighter cells change more while driving.");
@@ -247,7 +253,8 @@ namespace RendaTro.UI
             GlassCard.Child = VCol(VHead("Glass response"), GlassCarLabel, AutoGlassStatusBar,
                 VRow(GlassProfileGameCombo, GlassProfileCarCombo, GlassProfileNameCombo, VCap(GlassProfileDeleteButton, "Delete")),
                 VRow(VCap(GlassLiveButton, "Edit the live car"), GlassProfileNameBox, VCap(GlassSaveButton, "Save"), VCap(GlassSaveAsButton, "Save as"), VCap(GlassOverwriteButton, "Overwrite")),
-                GlassManualCaption, GlassHost, GlassHeatLegend, GlassAutoCaption, GlassHostAutoBorder, GlassZoneToolbar,
+                VSay(GlassManualCaption, "Your mask (paint here)"), GlassHost, GlassHeatLegend, VSay(GlassAutoCaption, "Auto-detected mask"),
+                GlassHostAutoBorder, GlassZoneToolbar,
                 VSay(GlassZoneHint, "Left-click adds points; Finish closes the zone."),
                 VDial("Preview gain", GlassBrightSlider, GlassBrightValue, 1, 2.2, 4),
                 VRow(VCap(GlassFreezeButton, "Freeze frame"), VCap(GlassFreeze5Button, "Freeze in 5 s"), VCap(GlassFreeze10Button, "Freeze in 10 s"), GlassHeatButton,
@@ -330,7 +337,7 @@ namespace RendaTro.UI
                 }
             }
             VFill(WelcomePanel, VCol(VRow(VHead("Welcome to BrilaZo"), VTap(WelcomeCloseButton, VText("✕"))), WelcomeLightsChip,
-                VRow(VText("Car:"), WelcomeCarVal), VRow(VText("Watching:"), WelcomeWatchVal), WelcomeLedStrip,
+                WelcomeCarVal, VRow(VText("Watching:"), WelcomeWatchVal), WelcomeLedStrip,
                 VRow(VTap(WelcomeForkNew, VText("New here: take the tour")), VTap(WelcomeForkReturning, VText("Been here before: go to the settings"))),
                 VCap(WelcomeShowOnOpenCheck, "Show this when the page opens")));
             var pills = new[] { (TourPill1, TourPillDot1, TourPillNum1, TourPillText1, "Lights"), (TourPill2, TourPillDot2, TourPillNum2, TourPillText2, "Screen"),
@@ -348,6 +355,7 @@ namespace RendaTro.UI
             TourBackLink.Inlines.Add(new Run("Back"));
             TourWheelLink.Inlines.Add(new Run("Set a button"));
             TourWheelBinding.Visibility = Visibility.Collapsed;
+            TourWheelBinding.ActionName = "BrilaZoPlugin.TogglePlugin";
             TourStep1NextButton.Tag = "2"; TourStep2NextButton.Tag = "3"; TourPlaceNextButton.Tag = "3";
             TourStep3NextButton.Tag = "4"; TourLearnNextButton.Tag = "4";
             TourPlaceCanvas.Height = 200;
@@ -437,6 +445,7 @@ namespace RendaTro.UI
             s.Maximum = max;
             s.Width = 220;
             SliderFeel.SetEnabled(s, true);
+            s.IsMoveToPointEnabled = true;
             var name = VText(label);
             name.Width = 150;
             return VRow(name, s, value);

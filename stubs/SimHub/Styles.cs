@@ -22,5 +22,9 @@ namespace SimHub.Plugins.Styles
 namespace SimHub.Plugins.UI
 {
     /// <summary>The host's editor that binds a controller button to a plug-in action.</summary>
-    public class ControlsEditor : UserControl { }
+    public class ControlsEditor : UserControl
+    {
+        /// <summary>The full name of the action the editor binds (plug-in class and action name).</summary>
+        public string ActionName { get; set; }
+    }
 }
