@@ -49,8 +49,7 @@ namespace SimHub.Plugins
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class PluginNameAttribute : Attribute
     {
-        public PluginNameAttribute(string name) { Name = name; }
-        public string Name { get; }
+        public PluginNameAttribute(string name) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
