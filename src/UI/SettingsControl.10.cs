@@ -1654,6 +1654,10 @@ namespace RendaTro.UI
             GlassZoneCanvas.MouseRightButtonDown += GlassZoneCanvas_MouseRightButtonDown;
             GlassZoneCanvas.MouseMove += GlassZoneCanvas_MouseMove;
             GlassZoneCanvas.MouseLeftButtonUp += GlassZoneCanvas_MouseLeftButtonUp;
+            // Presses the zone handlers leave unused (no trace, drag or selected zone; a right press not
+            // handled) paint glass on the brush beneath, which then captures the stroke.
+            GlassZoneCanvas.MouseLeftButtonDown += (s, e) => { if (!_glassDrawingActive && _glassDragZone == null && _glassSelectedZone == null) GlassInput_MouseDown(s, e); };
+            GlassZoneCanvas.MouseRightButtonDown += GlassInput_MouseDown;
             GlassZoneAddIncludeButton.Click += GlassZoneAddInclude_Click;
             GlassZoneAddExcludeButton.Click += GlassZoneAddExclude_Click;
             GlassZoneFinishButton.Click += GlassZoneFinish_Click;

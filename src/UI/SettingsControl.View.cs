@@ -240,7 +240,7 @@ namespace RendaTro.UI
                 img.Stretch = Stretch.Fill;
             GlassHost.Height = 240;
             GlassHostAuto.Height = 200;
-            VFill(GlassHost, GlassFrameImage, GlassOverlayImage, GlassHeatImage, GlassZoneCanvas, GlassInput,
+            VFill(GlassHost, GlassFrameImage, GlassOverlayImage, GlassHeatImage, GlassInput, GlassZoneCanvas,
                 VSay(GlassNoFrame, "No frame yet — drive a moment, then press Freeze frame."));
             VFill(GlassHostAuto, GlassFrameImageAuto, GlassAutoOverlayImage);
             GlassHostAutoBorder.Child = GlassHostAuto;
