@@ -256,13 +256,13 @@ namespace RendaTro
         public bool CopyLearningToCar(string srcGame, string srcCar,
                                       string dstGame, string dstCar)
         {
-            // The source must exist and carry at least one of three things: cockpit weights, a
-            // learned interior colour or an Interior Pin. Otherwise the method returns false and
-            // changes nothing, and an empty destination car name is also refused.
+            // The source must exist and carry at least one of four things: cockpit weights, a
+            // learned interior colour, an Interior Pin or a reference shot. Otherwise the method
+            // returns false and changes nothing, and an empty destination car name is also refused.
             var src = FindGlassProfile(srcGame, srcCar);
             if (src == null || string.IsNullOrEmpty(dstCar)
                 || (src.CockpitWeights == null && string.IsNullOrEmpty(src.InteriorLearned)
-                    && string.IsNullOrEmpty(src.InteriorPin))) return false;
+                    && string.IsNullOrEmpty(src.InteriorPin) && src.AfxShotJpeg == null)) return false;
             if (Settings.VehicleProfiles == null)
                 Settings.VehicleProfiles = new List<VehicleProfile>();
             // The destination is found or created, so learning can be copied onto a car that has
@@ -291,6 +291,12 @@ namespace RendaTro
             p.InteriorSource = src.InteriorSource;
             p.InteriorPin = src.InteriorPin;
             p.InteriorAutoPromoted = src.InteriorAutoPromoted;
+            if (src.AfxShotJpeg != null)
+            {
+                p.AfxShotJpeg = (byte[])src.AfxShotJpeg.Clone();
+                p.AfxShotScreens = src.AfxShotScreens;
+                p.AfxShotTicks = src.AfxShotTicks;
+            }
             // LastUsedTicks is the copy time, not the source's.
             p.LastUsedTicks = DateTime.UtcNow.Ticks;
             // For the driven car, the live engine gets the weights, the hold flag, the seeded
@@ -824,8 +830,8 @@ namespace RendaTro
             // installed, so live edits do not alter the preset itself.
             Settings.Color = (p.Color ?? RendaTro.Interop.ColorParams.CreateDefault()).Clone();
             Settings.Immersion = (p.Immersion ?? RendaTro.Interop.ImmersionParams.CreateDefault()).Clone();
-            SimuLight.SetColorParams(Settings.Color);
-            SimuLight.SetImmersionParams(Settings.Immersion);
+            SimuLight?.SetColorParams(Settings.Color);
+            SimuLight?.SetImmersionParams(Settings.Immersion);
             ApplyLayoutFov();   // custom Game-FOV presets carry the field per-preset
             // Presets also carry their In Car View look.
             ApplyAutoFxLook(p.AutoFx);
