@@ -390,8 +390,8 @@ namespace RendaTro
             if (preset == null) return false;
             Settings.Color = (preset.Color ?? ColorParams.CreateDefault()).Clone();
             Settings.Immersion = (preset.Immersion ?? ImmersionParams.CreateDefault()).Clone();
-            SimuLight.SetColorParams(Settings.Color);
-            SimuLight.SetImmersionParams(Settings.Immersion);
+            SimuLight?.SetColorParams(Settings.Color);
+            SimuLight?.SetImmersionParams(Settings.Immersion);
             ApplyLayoutFov();
             ApplyAutoFxLook(preset.AutoFx);
             Settings.ActivePresetName = preset.Name;
@@ -413,6 +413,8 @@ namespace RendaTro
             newName = (newName ?? string.Empty).Trim();
             Preset preset = Settings.CustomPresets?.FirstOrDefault(x => string.Equals(x.Name, oldName, StringComparison.OrdinalIgnoreCase));
             if (preset == null || newName.Length == 0) return false;
+            Preset clash = FindPresetByName(newName);
+            if (clash != null && clash != preset) return false;
             preset.Name = newName;
             if (string.Equals(Settings.ActivePresetName, oldName, StringComparison.OrdinalIgnoreCase)) Settings.ActivePresetName = newName;
             if (string.Equals(Settings.DayPresetName, oldName, StringComparison.OrdinalIgnoreCase)) Settings.DayPresetName = newName;
