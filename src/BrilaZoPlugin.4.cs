@@ -392,6 +392,13 @@ namespace RendaTro
                 && string.Equals(_outputMode, "AutoFX", StringComparison.OrdinalIgnoreCase)
                 && !string.IsNullOrEmpty(car))
             {
+                // A learn started for another car no longer belongs to this one; drop its key so
+                // this car's learns and refreshes can run, and let the other car arm again later.
+                if (_autoCockpitLearnKey != null && _autoCockpitLearnKey != key)
+                {
+                    _autoCockpitLearnKey = null;
+                    _autoCockpitKey = null;
+                }
                 if (key != _autoCockpitKey && !HasCurrentCockpitMask(game, car))
                 {
                     _autoCockpitKey = key;
