@@ -457,7 +457,7 @@ namespace RendaTro
                     // frac spreads over all regions, not over the kept keys. So 3 regions give 0,
                     // 0.5 and 1 even if two of them share a key, and a single region gets 0.5.
                     double frac = n <= 1 ? 0.5 : (double)i / (n - 1);
-                    defaultAz[key] = -60.0 + DayNightSlowTauSeconds * frac;
+                    defaultAz[key] = -60.0 + 120.0 * frac;
                 }
             }
             return keys;
