@@ -49,7 +49,7 @@ namespace RendaTro.Dashboards
 			// Explicit token casts such as (int?) on a string or array throw; the filter turns
 			// those into an error message instead of an exception.
 			try { return Read(root, running, out error); }
-			catch (Exception ex) when (ex is Newtonsoft.Json.JsonException || ex is InvalidCastException
+			catch (Exception ex) when (ex is Newtonsoft.Json.JsonException || ex is InvalidCastException || ex is InvalidOperationException
 				|| ex is FormatException || ex is ArgumentException || ex is OverflowException)
 			{ error = "catalog.json has a value of the wrong kind: " + ex.Message; return null; }
 		}

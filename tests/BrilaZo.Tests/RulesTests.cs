@@ -262,6 +262,7 @@ namespace BrilaZo.Tests
             Assert.Contains("is not a plain file name", Refused(o => Edition(o)["package"] = "../blank.zip"));
             Assert.Contains("is not major.minor.patch", Refused(o => Edition(o)["version"] = "1.0"));
             Assert.Contains("a value of the wrong kind", Refused(o => Edition(o)["width"] = "wide"));
+            Assert.Contains("a value of the wrong kind", Refused(o => o["fonts"] = new JArray(1)));
             Assert.Contains("appears twice", Refused(o => ((JArray)o["designs"]).Add(new JObject
             {
                 ["id"] = "blank-2",
