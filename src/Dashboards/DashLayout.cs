@@ -132,7 +132,7 @@ namespace RendaTro.Dashboards {
                 .GroupBy(s => s.Id).ToDictionary(g => g.Key, g => g.First());
 
             // Unplugged screen.
-            foreach (DashLayoutScreen gone in known.Screens.Where(s => s.Id != null && !after.ContainsKey(s.Id)))
+            foreach (DashLayoutScreen gone in known.Screens.Where(s => s.Id != null && !after.ContainsKey(s.Id) && before[s.Id] == s))
                 findings.Add(new DashLayoutFinding {
                     Kind = "missing", Severity = DashSeverity.Warning, GameRow = gone.Game,
                     Text = "Your " + Name(gone, known) + " isn't connected.",
