@@ -60,7 +60,10 @@ namespace RendaTro.Dashboards
 				{
 					// A newer file keeps its own V and skips Normalise; ReadOnly blocks every
 					// Save.
-					var newer = json.ToObject<DashState>(JsonSerializer.Create(Settings())) ?? new DashState();
+					DashState newer;
+					try { newer = json.ToObject<DashState>(JsonSerializer.Create(Settings())) ?? new DashState(); }
+					catch (Exception ex) when (ex is JsonException || ex is ArgumentException || ex is InvalidCastException || ex is FormatException)
+					{ newer = new DashState { Fresh = true }; }
 					newer.ReadOnly = true;
 					newer.LoadNote = "state file is V" + v + " from a newer plugin; reading it, never writing it";
 					return newer;

@@ -232,6 +232,12 @@ namespace BrilaZo.Tests
             Assert.False(v3.Save(path, out error));
             Assert.Contains("newer plugin", error);
             Assert.Equal(newer, File.ReadAllText(path));
+
+            // A newer file this build can't read is left in place too.
+            string changed = "{\"V\":3,\"Designs\":5}";
+            File.WriteAllText(path, changed);
+            Assert.True(DashState.Load(path, T0.AddMinutes(1)).ReadOnly);
+            Assert.Equal(changed, File.ReadAllText(path));
         }
 
         // ---- Dashboards: catalogue, package, plan ----
