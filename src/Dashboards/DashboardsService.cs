@@ -446,6 +446,7 @@ namespace RendaTro.Dashboards
             // The name is read before switching on, for the moved message; it falls back to the
             // design id.
             string name = input.Catalog?.Designs.FirstOrDefault(d => d.Id == designId)?.Name ?? designId;
+            _messages.Remove(designId);
             await SwitchOnAsync(designId).ConfigureAwait(false);
             // SwitchOnAsync sets a message for this design only when it fails, so a failure is
             // kept instead of being overwritten by "moved".

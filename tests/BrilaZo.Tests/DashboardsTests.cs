@@ -139,6 +139,12 @@ namespace BrilaZo.Tests
             Assert.False(_adapter.Enabled[DashIds.DeviceId("blank")]);
             Assert.True((bool)State.Designs["blank"].Applied["Paused"]);
             Assert.Equal(DashCardProblem.GameOnScreen, _service.Snapshot.Cards.Single().Problem);
+
+            // RIGHT is free again: it goes back on, and the card no longer says paused.
+            _host.GameKeys.Remove("RIGHT");
+            await _service.CheckLayoutAsync("test");
+            Assert.True(_adapter.Enabled[DashIds.DeviceId("blank")]);
+            Assert.Equal("Blank moved to your 1920×1080 (right).", _service.Snapshot.Cards.Single().Message);
         }
 
         [Fact]
