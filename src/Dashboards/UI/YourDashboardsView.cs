@@ -654,7 +654,8 @@ namespace RendaTro.Dashboards.UI
                 _previews[path] = image;
             }
             catch (Exception e) when (e is System.IO.IOException || e is NotSupportedException
-                                     || e is UriFormatException || e is UnauthorizedAccessException)
+                                     || e is UriFormatException || e is UnauthorizedAccessException
+                                     || e is System.IO.FileFormatException)
             {
                 // Caching the failure as null makes later redraws return null from TryGetValue
                 // without touching the file again.
