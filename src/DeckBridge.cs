@@ -36,8 +36,8 @@ namespace RendaTro
         /// </summary>
         private const int PushIntervalMs = 250;
         /// <summary>
-        /// Used both as the instance limit passed to the pipe server and as the cap on counted live
-        /// clients.
+        /// The cap on counted live clients; the pipe server's instance limit is one more, so an
+        /// extra client can still connect and be told it was rejected.
         /// </summary>
         private const int MaxClients = 4;
 
@@ -126,13 +126,13 @@ namespace RendaTro
                 NamedPipeServerStream server = null;
                 try
                 {
-                    // Up to MaxClients instances may exist at once; byte mode with 4 KB buffers
+                    // Up to MaxClients + 1 instances may exist at once; byte mode with 4 KB buffers
                     // suits the line-based protocol, and the DACL is applied when the instance is
                     // created.
                     server = new NamedPipeServerStream(
                         PipeName,
                         PipeDirection.InOut,
-                        MaxClients,
+                        MaxClients + 1,
                         PipeTransmissionMode.Byte,
                         PipeOptions.Asynchronous,
                         4096,
