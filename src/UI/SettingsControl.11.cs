@@ -134,6 +134,9 @@ namespace RendaTro.UI
 
             Loaded += delegate
             {
+                _plugin.EnabledChanged -= OnPluginEnabledChanged;
+                _plugin.EnabledChanged += OnPluginEnabledChanged;
+                SyncEnabledUi(_plugin.Settings.Enabled);
                 _previewTimer.Start();
                 _headerRegionCountdown = 0;
                 _headerTimer.Start();
