@@ -179,6 +179,7 @@ namespace RendaTro.UI
                 _plugin.CaptureRealignChanged += OnCaptureRealignChanged;
                 _plugin.EnabledChanged -= OnPluginEnabledChanged;
                 _plugin.EnabledChanged += OnPluginEnabledChanged;
+                SyncEnabledUi(_plugin.Settings.Enabled);
             };
             Unloaded += (s, e) =>
             {
