@@ -329,7 +329,7 @@ namespace RendaTro.UI
             {
                 var u = ordered[i].u;
                 double f = ordered[i].f;
-                double bHalf = Math.Min(0.48, 2 * UnitWidthDeg(u.Key) / Math.Max(1, fov));
+                double bHalf = Math.Min(0.48, UnitWidthDeg(u.Key) / (2 * Math.Max(1, fov)));
                 // Step the ring outwards per light, repeating every six.
                 double lift = (rank++ % 6) * 0.055;
                 double r = 0.58 + lift;
