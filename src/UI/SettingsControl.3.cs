@@ -495,6 +495,7 @@ namespace RendaTro.UI
             }
             // The width is clamped to 4..120 degrees.
             pl.WidthDeg = Math.Max(4.0, Math.Min(120.0, deg));
+            if (persist) _plugin.PersistPlacements();
         }
 
         private string ScreenUnitLabel(string key)
