@@ -117,6 +117,7 @@ namespace RendaTro.UI {
                 IsEnabled = !isCurrent && !string.IsNullOrEmpty(_plugin.CurrentCar),
                 ToolTip = isCurrent ? "This is the car you're driving." : string.IsNullOrEmpty(_plugin.CurrentCar) ? "Get in a car first — there's nothing to copy onto." : "Use this car's learned mask + colour for " + _plugin.CurrentCar + "."
             };
+            ToolTipService.SetShowOnDisabled(copy, true);
             copy.Click += (s, e) => { e.Handled = true; LibraryCopy(p); };
             var reset = new Button { Content = "Reset", Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(3, 0, 0, 0), ToolTip = "Delete this car's learned mask, colour and saved view. It re-learns next drive." };
             reset.Click += (s, e) => { e.Handled = true; LibraryReset(p); };
@@ -360,7 +361,7 @@ namespace RendaTro.UI {
                     _headerRegionCountdown = 20;
                     // A null region list becomes empty, which makes RebuildLedStrip use its
                     // fallback palette.
-                    var regions = _plugin.SimuLight.GetRegions()
+                    var regions = _plugin.SimuLight?.GetRegions()
                         ?? new List<RendaTro.Interop.RegionInfo>();
                     var ordered = regions     // sorted by region centre:
                         .OrderBy(r => r.RX + r.RW / 2.0)   // left to right,
@@ -449,7 +450,7 @@ namespace RendaTro.UI {
                 // The fill brush and shadow colour are changed in place. This works because
                 // RebuildLedStrip created them as new, unfrozen objects.
                 Color c = BoostForDisplay(ParseEffectColor(
-                    _plugin.SimuLight.GetEffectColor(_headerRegions[i].EffectIndex)));
+                    _plugin.SimuLight?.GetEffectColor(_headerRegions[i].EffectIndex)));
                 var cell = _ledCells[i];
                 ((SolidColorBrush)cell.Fill).Color = c;
                 ((System.Windows.Media.Effects.DropShadowEffect)cell.Effect).Color = c;
