@@ -454,7 +454,7 @@ namespace RendaTro.UI
                 BarsConnChip.Text = lamps == 0
                     ? "SEARCHING…"
                     : disconnected > 0
-                        ? $"{segments - disconnected}/{segments} CONNECTED — RE-SPREAD ACTIVE"
+                        ? $"{lamps - disconnected}/{lamps} CONNECTED — RE-SPREAD ACTIVE"
                         : $"ALL {segments} CONNECTED";
             if (BasicRigLook != null)
             {
