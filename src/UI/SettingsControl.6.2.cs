@@ -347,7 +347,7 @@ namespace RendaTro.UI
                 {
                     _headerRegionCountdown = 20;
                     // LEFT→RIGHT by each region's horizontal centre, then top→bottom.
-                    var raw = _plugin.SimuLight.GetRegions();
+                    var raw = _plugin.SimuLight?.GetRegions();
                     var ordered = raw == null ? new List<RegionInfo>()
                         : raw.OrderBy(r => r.RX + r.RW / 2.0).ThenBy(r => r.RY + r.RH / 2.0).ToList();
                     var sig = string.Join("|", ordered.Select(r => r.TargetId));
