@@ -179,7 +179,7 @@ namespace RendaTro.UI
                 PresetHint.Text = "Type the new name in the box, then Rename.";
                 return;
             }
-            if (PresetNameExists(newName))
+            if (!string.Equals(newName, oldName, StringComparison.OrdinalIgnoreCase) && PresetNameExists(newName))
             {
                 PresetHint.Text = "A preset named “" + newName + "” already exists — pick another name.";
                 return;

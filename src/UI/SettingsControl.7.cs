@@ -424,8 +424,9 @@ namespace RendaTro.UI
                 PresetHint.Text = "Type the new name in the box, then Rename.";
                 return;
             }
-            // The new name must be free among built-ins and customs, checked case-insensitively.
-            if (PresetNameExists(newName))
+            // The new name must be free among built-ins and customs, checked case-insensitively;
+            // the preset's own name in another case is allowed.
+            if (!string.Equals(newName, oldName, StringComparison.OrdinalIgnoreCase) && PresetNameExists(newName))
             {
                 PresetHint.Text = "A preset named “" + newName + "” already exists — pick another name.";
                 return;
