@@ -613,6 +613,12 @@ namespace RendaTro.UI
             {
                 foreach (string id in _selectedTargets) _marqueeBase.Add(id);
             }
+            else
+            {
+                _selectedTargets.Clear();
+                ApplySelectionStyles();
+                UpdateSelectedText();
+            }
 
             _marqueeStart = e.GetPosition(ZoneCanvas);
             // The rectangle is created once and reused. Z-index 200 keeps it above the selected
