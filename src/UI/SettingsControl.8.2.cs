@@ -65,6 +65,7 @@ namespace RendaTro.UI {
                 _glassCountdownTimer.Tick += GlassCountdown_Tick;
             }
             _glassCountdownTimer.Stop();
+            if (secs <= 0) { GlassFreeze_Click(this, null); return; }
             _glassCountdownLeft = secs;
             GlassStatus.Text = "Freezing in " + _glassCountdownLeft + "… get in position.";
             _glassCountdownTimer.Start();
