@@ -502,6 +502,7 @@ namespace RendaTro.UI
         {
             if (_physW <= 0 || _physH <= 0 || _pucks.Count == 0)
             {
+                RedrawPuckAims();
                 return;
             }
             int count = _pucks.Count;

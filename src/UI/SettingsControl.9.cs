@@ -782,7 +782,8 @@ namespace RendaTro.UI
 
         /// <summary>
         /// Places every puck from its normalized placement, then redraws the aim lines once all
-        /// bodies are in place. Does nothing until the canvas has a size or if there are no pucks.
+        /// bodies are in place. Places nothing until the canvas has a size or if there are no pucks;
+        /// the aim lines are still redrawn, so those of removed pucks go.
         /// </summary>
         private void PositionPucksCore()
         {
@@ -798,8 +799,8 @@ namespace RendaTro.UI
                     PlacePuckAt(value, nx, ny);
                     num++;
                 }
-                RedrawPuckAims();
             }
+            RedrawPuckAims();
         }
 
         /// <summary>
