@@ -154,7 +154,9 @@ namespace RendaTro.UI
             if (_glassBase == null || _glassBase.Length != n) _glassBase = new bool[n];
             // The zones are passed in list order, which is why "include everything" is inserted at
             // the front.
-            _glassEdit = MaskCompositor.Compose(_glassBase, _glassZones, _glCols, _glRows);
+            var zones = _glassDrawingActive && _glassZones != null && _glassDrawingZone?.Points != null && _glassDrawingZone.Points.Count >= 3
+                ? new List<MaskZone>(_glassZones) { _glassDrawingZone } : _glassZones;
+            _glassEdit = MaskCompositor.Compose(_glassBase, zones, _glCols, _glRows);
             RepaintGlassOverlay();
             LiveApplyGlassIfFollowing();
         }
@@ -622,7 +624,7 @@ namespace RendaTro.UI
                     UpdateGlassCarLabel();
                     // Painting, learning and comparing all hold unsaved work, so a car switch then
                     // updates only the label and not the mask.
-                    if (!_glassPainting && !_glassLearning && !_glassCompareActive)
+                    if (!_glassPainting && !_glassLearning && !_glassCompareActive && _glassDragZone == null)
                     {
                         _glassEditGame = _plugin.CurrentGame;
                         _glassEditCar = _plugin.CurrentCar;
@@ -715,7 +717,7 @@ namespace RendaTro.UI
                 // The CURRENT car's profile may just have been removed — refresh the editor and, if it
                 // was frozen, reload the live frame so the user can immediately re-capture (no need to
                 // switch tabs / cars). Guarded so we never stomp an in-progress paint or learn.
-                if (_glassFollowLive && !_glassPainting && !_glassLearning && !_glassCompareActive)
+                if (_glassFollowLive && !_glassPainting && !_glassLearning && !_glassCompareActive && _glassDragZone == null)
                 {
                     LoadGlassMaskForCurrentCar();
                     UpdateGlassCarLabel();
