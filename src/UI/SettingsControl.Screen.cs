@@ -243,10 +243,10 @@ namespace RendaTro.UI
             {
                 var unit = ordered[i].Unit;
                 double cf = ordered[i].Fraction;
-                // Half the span of the swept arc, in fraction: twice the width over the field of
-                // view, capped at 0.48. A 15° unit in a 120° view gives 0.25, so the arc covers cf
-                // ± 0.25 and is then clamped to 0..1.
-                double hf = Math.Min(0.48, 2.0 * UnitWidthDeg(unit.Key) / Math.Max(1.0, fov));
+                // Half the span of the swept arc, in fraction: half the width over the field of
+                // view, capped at 0.48. A 15° unit in a 120° view gives 0.0625, so the arc covers cf
+                // ± 0.0625 and is then clamped to 0..1.
+                double hf = Math.Min(0.48, UnitWidthDeg(unit.Key) / Math.Max(1.0, fov) / 2.0);
                 // The radius steps through six rings, from 0.58 to 0.855, so neighbouring lights'
                 // arcs and pads sit apart; the seventh light reuses the first ring.
                 double outer = 0.58 + (i % 6) * 0.055;
