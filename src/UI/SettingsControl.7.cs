@@ -97,7 +97,7 @@ namespace RendaTro.UI
             UpdateDayNightStatus();
         }
 
-        /// v1.0.13: clock-time schedule fields. "21:30" (or "21.30"/"21h30"/"2130")
+        /// Clock-time schedule fields. "21:30" (or "21.30"/"21h30"/"2130")
         /// → minutes since midnight; anything unparseable returns null so the caller
         /// leaves the setting untouched.
         private static string DayNightClockText(int minutes)
@@ -306,7 +306,7 @@ namespace RendaTro.UI
             // material cache; only touches LightCastField if the user has toggled
             // that deliberately).
             bool fovPreserved = _plugin.ApplyLayoutFov();
-            // v1.0.9/v1.0.11/v1.0.12: a preset can carry a LookFX style (AutoFX /
+            // A preset can carry a LookFX style (AutoFX /
             // NoFX-on-dark) — apply it as part of the same concept.
             _plugin.ApplyAutoFxLook(p.AutoFx);
             // The controls are re-read from the updated settings only after every plugin-side
@@ -354,7 +354,7 @@ namespace RendaTro.UI
             // settings, with defaults for missing parts. ActivePresetName is not changed here.
             existing.Color = (_plugin.Settings.Color ?? ColorParams.CreateDefault()).Clone();
             existing.Immersion = (_plugin.Settings.Immersion ?? ImmersionParams.CreateDefault()).Clone();
-            // v1.0.9: keep this preset's LookFX (NoFX/AutoFX) look in step with the
+            // Keep this preset's LookFX (NoFX/AutoFX) look in step with the
             // colour/immersion actually applied, like every other parameter above.
             existing.AutoFx = (_plugin.Settings.AutoFx ?? AutoFxParams.CreateDefault()).Clone();
             _plugin.PersistPresets();
@@ -390,7 +390,7 @@ namespace RendaTro.UI
                 Name = name,
                 Color = (_plugin.Settings.Color ?? ColorParams.CreateDefault()).Clone(),
                 Immersion = (_plugin.Settings.Immersion ?? ImmersionParams.CreateDefault()).Clone(),
-                // v1.0.9: a preset saved from the page remembers its LookFX
+                // A preset saved from the page remembers its LookFX
                 // (NoFX/AutoFX) look too.
                 AutoFx = (_plugin.Settings.AutoFx ?? AutoFxParams.CreateDefault()).Clone()
             };

@@ -25,7 +25,7 @@ using Screen = System.Windows.Forms.Screen;
 
 namespace RendaTro.UI
 {
-    // v3.5.1 Phase 6 — the Glass editor, vehicle-profile dropdowns, and zone drawing.
+    // The Glass editor, vehicle-profile dropdowns, and zone drawing.
     public partial class SettingsControl : UserControl
     {
         /// <summary>
@@ -103,7 +103,7 @@ namespace RendaTro.UI
                 // NOTE: deliberately NOT naming the Interior/Glass TARGET here — the editor's
                 // mode toggle already labels it (highlighted button). Mentioning it as "TARGET"
                 // here could collide with the LSI "target region" concept in a new user's head.
-                bool auto = _plugin.FindGlassProfile(live, car)?.GlassAuto == true;   // v3.6.6.2 F11
+                bool auto = _plugin.FindGlassProfile(live, car)?.GlassAuto == true;
                 GlassCarLabel.Text = string.IsNullOrEmpty(car)
                     ? "Editing: live car (waiting for a car — start driving)"
                     : "Editing: " + (string.IsNullOrEmpty(live) ? "?" : live) + " · " + car + "  (live)" + (auto ? "  · auto-learned" : "");
@@ -115,7 +115,7 @@ namespace RendaTro.UI
             }
         }
 
-        // v3.5.1 Phase 6.3+6.6 — paint the current edit BITMASK (_glassEdit = composed result)
+        // Paint the current edit BITMASK (_glassEdit = composed result)
         // onto the frame overlay in place. Used by _glassLearning (which paints straight into
         // _glassEdit). NOTE: the composed OVERLAY ALWAYS shows the GLASS (light) result.
         // GLASS vs INTERIOR only applies to the lighting mask in GLASS mode; INTERIOR is a
@@ -161,7 +161,7 @@ namespace RendaTro.UI
             LiveApplyGlassIfFollowing();
         }
 
-        // v3.5.1 Phase 6.6 — draw all zones (+ the one being drawn) as numbered, color-coded
+        // Draw all zones (+ the one being drawn) as numbered, color-coded
         // (green = include, red = exclude) polygons with labelled vertex dots, on the canvas
         // (same geometry as the canvas so a polygon spans the captured image)
         private void RenderGlassZones()
@@ -366,7 +366,7 @@ namespace RendaTro.UI
             if (w <= 0 || h <= 0) return;
             Point pos = e.GetPosition(GlassZoneCanvas);
 
-            // v3.6.2 NEW-4 — if a zone is being DRAWN, let the canvas handle every click itself (a
+            // If a zone is being DRAWN, let the canvas handle every click itself (a
             // double-click FINISHES; a left-click on the FIRST dot closes) — and do NOT hit-test.
             // Without this, a double-click mid-draw was eaten by the edge-INSERT path (a spurious
             // vertex) and untestable near the start (the dot-hit below is after the edge-insert, so
@@ -389,7 +389,7 @@ namespace RendaTro.UI
                 RenderGlassZones();
                 // Recomposes once the trace has 3 points, mirroring the closed-shape threshold
                 // used elsewhere.
-                if (pts.Count >= 3) RecomposeGlass();   // live bit-level preview of the area being traced (v3.6.3)
+                if (pts.Count >= 3) RecomposeGlass();   // live bit-level preview of the area being traced
                 int nd = (_glassZones?.Count ?? 0) + 1;
                 GlassStatus.Text = pts.Count < 3
                     ? $"Zone {nd}: {pts.Count} point{(pts.Count == 1 ? "" : "s")} — keep clicking to trace the shape (at least 3)."
@@ -668,7 +668,7 @@ namespace RendaTro.UI
                         GlassFreeze_Click(null, null); // pair the mask with a fresh reference frame
                     if (_glassAutoMode)
                     {
-                        // v3.6.19 — snap-back compare. mask is a stable array (TryGetLearnedGlassMask
+                        // Snap-back compare. mask is a stable array (TryGetLearnedGlassMask
                         // re-allocates per call), so it's safe to keep as the candidate.
                         _glassAutoCandidate = (bool[])mask.Clone();
                         _glassCompareActive = true;
@@ -709,7 +709,7 @@ namespace RendaTro.UI
                 }
             }
 
-            // v3.6.8 F11 — a profile was deleted / cleared as auto-detected elsewhere in the UI.
+            // A profile was deleted / cleared as auto-detected elsewhere in the UI.
             if (_plugin.GlassProfileRevision != _lastGlassProfileRevision)
             {
                 _lastGlassProfileRevision = _plugin.GlassProfileRevision;
@@ -725,14 +725,14 @@ namespace RendaTro.UI
                 }
             }
 
-            // v3.6.3 — refresh the "overhead" heat view on a slow timer (~5 fps)
+            // Refresh the "overhead" heat view on a slow timer (~5 fps)
             if (_glassHeatOn) RenderGlassHeat();
         }
 
-        // v3.6.19 — auto-detect entry point. Clearly-labelled button (Option 5); kicks off a ~20 s
+        // Auto-detect entry point. Clearly-labelled button; kicks off a ~20 s
         // LEARN that pushes straight to the LSI.
         // The Builder picks the result up via TryGetLearned*Mask in UpdateGlassEditor.
-        // ---------- v3.6.19 Option 2: auto-learned mask comparison ----------
+        // ---------- auto-learned mask comparison ----------
         private void GlassAutoDetect_Click(object sender, RoutedEventArgs e)
         {
             if (_plugin?.SimuLight == null) return;
