@@ -111,8 +111,8 @@ namespace RendaTro.UI
                     // Integer mean of the cell's weights; above 24 the block uses the first of two
                     // fixed colour sets, otherwise the second.
                     bool prot = (n > 0 ? m / n : 0) > 24;
-                    byte fr = prot ? (byte)90 : (byte)58, fg = prot ? (byte)235 : (byte)58,
-                         fb = prot ? (byte)40 : (byte)240,  fa = prot ? (byte)72 : (byte)140;
+                    byte fb = prot ? (byte)90 : (byte)58, fg = prot ? (byte)235 : (byte)58,
+                         fr = prot ? (byte)40 : (byte)240,  fa = prot ? (byte)72 : (byte)140;
                     // paint the 16x16 block's top 15 rows/cols; the 1px gaps between blocks
                     // stay transparent.
                     for (int by = gy * 16; by < gy * 16 + 15; by++)
@@ -123,7 +123,7 @@ namespace RendaTro.UI
                         for (int bx = 0; bx < 15; bx++)
                         {
                             int i = row + bx * 4;
-                            px[i] = fr; px[i + 1] = fg; px[i + 2] = fb; px[i + 3] = fa;
+                            px[i] = fb; px[i + 1] = fg; px[i + 2] = fr; px[i + 3] = fa;
                         }
                     }
                 }

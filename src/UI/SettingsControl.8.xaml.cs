@@ -125,10 +125,10 @@ namespace RendaTro.UI
             // Does nothing until both the overlay bitmap and a composed mask exist, for example
             // before the first RecomposeGlass.
             if (_glassOverlayBmp == null || _glassEdit == null) return;
-            // v3.6.2 A7 — light=GREEN in glass mode. v3.6.3 — INTERIOR overlay is BLUE (RGB keeps the full red channel).
-            byte r = _glassEditInterior ? (byte)0 : (byte)0;
-            byte gr = _glassEditInterior ? (byte)140 : (byte)200;   // v3.6.3 tone-down — keep UI nice / un-intrusive
-            byte b = _glassEditInterior ? (byte)255 : (byte)0;
+            // Light is GREEN in glass mode; the INTERIOR overlay is ORANGE (full red, some green).
+            byte b = _glassEditInterior ? (byte)0 : (byte)0;
+            byte gr = _glassEditInterior ? (byte)140 : (byte)200;   // toned down to keep the overlay unobtrusive
+            byte r = _glassEditInterior ? (byte)255 : (byte)0;
             // One BGRA pixel per mask cell in row-major order. Cells that are off keep alpha 0, so
             // the frame underneath shows through.
             var px = new byte[_glCols * _glRows * 4];
@@ -136,9 +136,9 @@ namespace RendaTro.UI
             {
                 if (!_glassEdit[i]) continue;
                 int o = i * 4;
-                px[o + 0] = r;       // blue
+                px[o + 0] = b;       // blue
                 px[o + 1] = gr;      // green
-                px[o + 2] = b;       // red
+                px[o + 2] = r;       // red
                 px[o + 3] = 255;
             }
             // Stride is one row of cells times 4 bytes; the whole grid is rewritten on every call.
