@@ -502,8 +502,8 @@ namespace RendaTro
             }
             foreach (PhysicalPlacement p in st.Placements ?? new List<PhysicalPlacement>())
             {
-                // Only positive widths are scaled, with a floor of 4.
-                if (p.WidthDeg > 0) p.WidthDeg = Clamp(p.WidthDeg * ratio, 4, DayNightSlowTauSeconds);
+                // Only positive widths are scaled, within 4..120 degrees.
+                if (p.WidthDeg > 0) p.WidthDeg = Clamp(p.WidthDeg * ratio, 4, 120);
             }
         }
 
