@@ -1,5 +1,5 @@
 /*
- * Places the elements that SettingsControl.10.cs creates: each section's elements in a plain panel,
+ * Places the elements that SettingsControl.Elements.cs creates: each section's elements in a plain panel,
  * the sections in the control's content, and the Tags and slider ranges the handlers read. The
  * header, banners and the Basic/Advanced surfaces stack in one grid; the welcome overlay lies over
  * all of it. Dials are 0..1 sliders whose Dial Min/Def/Max give the native span of the setting they
