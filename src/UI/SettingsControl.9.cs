@@ -82,36 +82,36 @@ namespace RendaTro.UI
             // The inputs object is created and attached to settings on first save, so later saves
             // reuse it.
             FovCalcInputs fovCalcInputs = _plugin.Settings.FovCalc ?? (_plugin.Settings.FovCalc = new FovCalcInputs());
-            bool? flag = FovTripleRadio.IsChecked;
-            FovCalcInputs obj = fovCalcInputs;
-            string text;
+            bool? isChecked = FovTripleRadio.IsChecked;
+            FovCalcInputs layoutInputs = fovCalcInputs;
+            string layout;
             // Uses the same precedence as SyncFovCalc (Triple, then Curved, else Single), so a
             // save followed by a reload restores the same radio.
-            if (!flag.GetValueOrDefault())
+            if (!isChecked.GetValueOrDefault())
             {
-                flag = FovCurvedRadio.IsChecked;
-                text = (flag.GetValueOrDefault() ? "Curved" : "Single");
+                isChecked = FovCurvedRadio.IsChecked;
+                layout = (isChecked.GetValueOrDefault() ? "Curved" : "Single");
             }
             else
             {
-                text = "Triple";
+                layout = "Triple";
             }
-            obj.Layout = text;
-            flag = FovUnitIn.IsChecked;
-            FovCalcInputs obj2 = fovCalcInputs;
-            string text2;
-            if (!flag.GetValueOrDefault())
+            layoutInputs.Layout = layout;
+            isChecked = FovUnitIn.IsChecked;
+            FovCalcInputs unitInputs = fovCalcInputs;
+            string unit;
+            if (!isChecked.GetValueOrDefault())
             {
-                flag = FovUnitMm.IsChecked;
-                text2 = (flag.GetValueOrDefault() ? "mm" : "cm");
+                isChecked = FovUnitMm.IsChecked;
+                unit = (isChecked.GetValueOrDefault() ? "mm" : "cm");
             }
             else
             {
-                text2 = "in";
+                unit = "in";
             }
-            obj2.Unit = text2;
-            flag = FovAngleIncluded.IsChecked;
-            fovCalcInputs.AngleMode = ((!flag.GetValueOrDefault()) ? "flat" : "included");
+            unitInputs.Unit = unit;
+            isChecked = FovAngleIncluded.IsChecked;
+            fovCalcInputs.AngleMode = ((!isChecked.GetValueOrDefault()) ? "flat" : "included");
             // The raw box text is stored unparsed, so invalid or empty entries survive a reload
             // exactly as typed.
             fovCalcInputs.Width = FovWidthBox.Text;
@@ -132,21 +132,21 @@ namespace RendaTro.UI
             {
                 return;
             }
-            bool flag = FovTripleRadio.IsChecked.GetValueOrDefault();
-            bool flag2 = FovCurvedRadio.IsChecked.GetValueOrDefault();
-            string text = FovUnitIn.IsChecked.GetValueOrDefault() ? "in" : (FovUnitMm.IsChecked.GetValueOrDefault() ? "mm" : "cm");
+            bool isTriple = FovTripleRadio.IsChecked.GetValueOrDefault();
+            bool isCurved = FovCurvedRadio.IsChecked.GetValueOrDefault();
+            string unit = FovUnitIn.IsChecked.GetValueOrDefault() ? "in" : (FovUnitMm.IsChecked.GetValueOrDefault() ? "mm" : "cm");
             // The side-panel angle and its mode only apply to Triple, and the radius only to
             // Curved; collapsed rows take no space.
-            FovAngleRow.Visibility = (flag ? Visibility.Visible : Visibility.Collapsed);
-            FovAngleModeRow.Visibility = (flag ? Visibility.Visible : Visibility.Collapsed);
-            FovRadiusRow.Visibility = (flag2 ? Visibility.Visible : Visibility.Collapsed);
-            string text2 = (flag ? "Screen width per panel" : (flag2 ? "Screen width across curve" : "Screen width"));
-            FovWidthLabel.Text = text2 + " (" + text + ")";
-            FovDistanceLabel.Text = "Viewing distance to centre (" + text + ")";
+            FovAngleRow.Visibility = (isTriple ? Visibility.Visible : Visibility.Collapsed);
+            FovAngleModeRow.Visibility = (isTriple ? Visibility.Visible : Visibility.Collapsed);
+            FovRadiusRow.Visibility = (isCurved ? Visibility.Visible : Visibility.Collapsed);
+            string widthCaption = (isTriple ? "Screen width per panel" : (isCurved ? "Screen width across curve" : "Screen width"));
+            FovWidthLabel.Text = widthCaption + " (" + unit + ")";
+            FovDistanceLabel.Text = "Viewing distance to centre (" + unit + ")";
             // A 1000R monitor has a 1000 mm radius, which is 100 cm or about 39.4 in, so the hint
             // shows the number to type in the current unit.
-            string text3 = (text == "mm" ? "1000R = 1000" : (text == "cm" ? "1000R = 100" : "1000R ≈ 39"));
-            FovRadiusLabel.Text = "Curve radius (" + text + "; " + text3 + ")";
+            string radiusHint = (unit == "mm" ? "1000R = 1000" : (unit == "cm" ? "1000R = 100" : "1000R ≈ 39"));
+            FovRadiusLabel.Text = "Curve radius (" + unit + "; " + radiusHint + ")";
             // A layout or unit change alters the geometry just as a text edit does, so it goes
             // through the same redraw-and-apply path.
             OnFovInputsChanged();
@@ -180,27 +180,27 @@ namespace RendaTro.UI
             {
                 return;
             }
-            double num;
+            double computedFov;
             List<Point[]> panels;
-            Point point;
-            Point point2;
-            if (!TryBuildScreenGeometry(out panels, out num, out point, out point2))
+            Point leftEdge;
+            Point rightEdge;
+            if (!TryBuildScreenGeometry(out panels, out computedFov, out leftEdge, out rightEdge))
             {
                 return;
             }
             // Clamps to the slider's range. A computed 200° on a slider that stops lower is
             // applied at its maximum, while the message still shows the unclamped value.
-            double num2 = Math.Max(FovSlider.Minimum, Math.Min(FovSlider.Maximum, num));
+            double appliedFov = Math.Max(FovSlider.Minimum, Math.Min(FovSlider.Maximum, computedFov));
             // Changes under 0.05° are ignored, so repeated events for the same inputs do not keep
             // rewriting the slider value and the result text.
-            if (Math.Abs(FovSlider.Value - num2) < 0.05)
+            if (Math.Abs(FovSlider.Value - appliedFov) < 0.05)
             {
                 return;
             }
-            FovSlider.Value = num2;
+            FovSlider.Value = appliedFov;
             if (FovCalcResult != null)
             {
-                FovCalcResult.Text = string.Format("Computed FOV = {0:F1}° — applied {1:F1}° automatically.", num, num2);
+                FovCalcResult.Text = string.Format("Computed FOV = {0:F1}° — applied {1:F1}° automatically.", computedFov, appliedFov);
             }
         }
 
@@ -215,93 +215,93 @@ namespace RendaTro.UI
             fovDeg = 0.0;
             edgeL = default(Point);
             edgeR = default(Point);
-            double result;
-            double result2;
+            double width;
+            double distance;
             // Width and distance must both parse as numbers greater than zero; the unit does not
             // matter as long as all boxes use the same one.
-            if (FovWidthBox == null || !TryPositive(FovWidthBox, out result) || !TryPositive(FovDistanceBox, out result2))
+            if (FovWidthBox == null || !TryPositive(FovWidthBox, out width) || !TryPositive(FovDistanceBox, out distance))
             {
                 return false;
             }
             if (FovTripleRadio.IsChecked.GetValueOrDefault())
             {
-                double result3;
-                if (!TryParseAngleRaw(FovAngleBox, out result3))
+                double enteredAngle;
+                if (!TryParseAngleRaw(FovAngleBox, out enteredAngle))
                 {
                     return false;
                 }
                 // An included angle is the V between the centre and side panels, so its rotation
                 // from flat is 180 minus it. For example, 135° included becomes 45° from flat.
-                double num = (FovAngleIncluded.IsChecked.GetValueOrDefault() ? (180.0 - result3) : result3);
+                double angleFromFlat = (FovAngleIncluded.IsChecked.GetValueOrDefault() ? (180.0 - enteredAngle) : enteredAngle);
                 // At 90° or more the side panels would face each other or fold back, so those
                 // angles are rejected; 0 gives one flat, three-panel-wide screen.
-                if (num < 0.0 || num >= 90.0)
+                if (angleFromFlat < 0.0 || angleFromFlat >= 90.0)
                 {
                     return false;
                 }
-                double num2 = num * Math.PI / 180.0;
+                double angleRad = angleFromFlat * Math.PI / 180.0;
                 // The right panel starts at the centre panel's right edge and runs one width
                 // toward the viewer. With W=60, D=80 and 45°, its far end is (30+42.43, 80−42.43)
                 // = (72.43, 37.57).
-                Point point = new Point(result / 2.0 + result * Math.Cos(num2), result2 - result * Math.Sin(num2));
+                Point rightFarEnd = new Point(width / 2.0 + width * Math.Cos(angleRad), distance - width * Math.Sin(angleRad));
                 // The left side panel is the mirror image across the viewer's axis.
-                Point point2 = new Point(0.0 - point.X, point.Y);
+                Point leftFarEnd = new Point(0.0 - rightFarEnd.X, rightFarEnd.Y);
                 panels.Add(new Point[2]
                 {
-                    new Point(-result / 2.0, result2),
-                    new Point(result / 2.0, result2)
+                    new Point(-width / 2.0, distance),
+                    new Point(width / 2.0, distance)
                 });
                 panels.Add(new Point[2]
                 {
-                    new Point(result / 2.0, result2),
-                    point
+                    new Point(width / 2.0, distance),
+                    rightFarEnd
                 });
                 panels.Add(new Point[2]
                 {
-                    new Point(-result / 2.0, result2),
-                    point2
+                    new Point(-width / 2.0, distance),
+                    leftFarEnd
                 });
-                edgeL = point2;
-                edgeR = point;
+                edgeL = leftFarEnd;
+                edgeR = rightFarEnd;
             }
             else if (FovCurvedRadio.IsChecked.GetValueOrDefault())
             {
-                double result4;
-                if (!TryPositive(FovRadiusBox, out result4))
+                double radius;
+                if (!TryPositive(FovRadiusBox, out radius))
                 {
                     return false;
                 }
                 // Width is the arc length, so the half angle in radians is (W/2)/R. For example,
                 // W=120 and R=100 gives 0.6 rad.
-                double num3 = result / 2.0 / result4;
+                double halfAngle = width / 2.0 / radius;
                 // A half angle of π or more would wrap the arc past a full circle, so it is
                 // rejected.
-                if (num3 <= 0.0 || num3 >= Math.PI)
+                if (halfAngle <= 0.0 || halfAngle >= Math.PI)
                 {
                     return false;
                 }
                 // The arc is sampled as 17 points at even angles from −half to +half, and the two
                 // end points become the screen edges.
-                Point[] array = new Point[17];
+                Point[] arcPoints = new Point[17];
                 for (int i = 0; i <= 16; i++)
                 {
-                    double num4 = 0.0 - num3 + 2.0 * num3 * (double)i / 16.0;
+                    double sampleAngle = 0.0 - halfAngle + 2.0 * halfAngle * (double)i / 16.0;
                     // The circle's centre sits R behind the screen centre, at (0, D−R), so angle 0
                     // lands on (0, D). With R=100, D=80 and 0.6 rad, the edge is (56.46, 62.53).
-                    array[i] = new Point(result4 * Math.Sin(num4), result4 * Math.Cos(num4) - (result4 - result2));
+                    arcPoints[i] = new Point(radius * Math.Sin(sampleAngle), radius * Math.Cos(sampleAngle) - (radius - distance));
                 }
-                panels.Add(array);
-                edgeL = array[0];
-                edgeR = array[16];
+                panels.Add(arcPoints);
+                edgeL = arcPoints[0];
+                edgeR = arcPoints[16];
             }
             else
             {
                 // A flat single screen is one segment at the viewing distance.
-                Point point3 = new Point(-result / 2.0, result2);
-                Point point4 = new Point(result / 2.0, result2);
-                panels.Add(new Point[2] { point3, point4 });
-                edgeL = point3;
-                edgeR = point4;
+                Point leftEnd = new Point(-width / 2.0, distance);
+                Point rightEnd = new Point(width / 2.0, distance);
+                panels.Add(new Point[2] { leftEnd, rightEnd });
+                edgeL = leftEnd;
+                edgeR = rightEnd;
             }
             // Twice the angle from the view axis to the right edge. Examples: triple 72.43/37.57
             // gives about 125.2°, curved 56.46/62.53 about 84.2°, single W=60, D=60 gives 53.1°.
@@ -319,70 +319,70 @@ namespace RendaTro.UI
         /// </summary>
         private void FovCompute_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            double result;
-            double result2;
-            if (!TryPositive(FovWidthBox, out result) || !TryPositive(FovDistanceBox, out result2))
+            double width;
+            double distance;
+            if (!TryPositive(FovWidthBox, out width) || !TryPositive(FovDistanceBox, out distance))
             {
                 FovCalcResult.Text = "Enter a positive screen width and viewing distance (same units).";
                 return;
             }
-            double num;
+            double computedFov;
             if (FovTripleRadio.IsChecked.GetValueOrDefault())
             {
-                double result3;
-                if (!TryParseAngleRaw(FovAngleBox, out result3))
+                double enteredAngle;
+                if (!TryParseAngleRaw(FovAngleBox, out enteredAngle))
                 {
                     FovCalcResult.Text = "Enter the side panel angle in degrees.";
                     return;
                 }
                 // Same from-flat conversion and 0–90° range as in the geometry builder; the
                 // message depends on which angle mode failed.
-                double num2 = (FovAngleIncluded.IsChecked.GetValueOrDefault() ? (180.0 - result3) : result3);
-                if (num2 < 0.0 || num2 >= 90.0)
+                double angleFromFlat = (FovAngleIncluded.IsChecked.GetValueOrDefault() ? (180.0 - enteredAngle) : enteredAngle);
+                if (angleFromFlat < 0.0 || angleFromFlat >= 90.0)
                 {
                     FovCalcResult.Text = (FovAngleIncluded.IsChecked.GetValueOrDefault() ? "That included angle gives an out-of-range rotation. Typical 'V' angles are ~90–180° (e.g. 135°)." : "Enter a from-flat angle of 0 to under 90° (0 = all coplanar; ~45–60 is typical).");
                     return;
                 }
-                double num3 = num2 * Math.PI / 180.0;
+                double angleRad = angleFromFlat * Math.PI / 180.0;
                 // x and y of the right panel's far end; if the side panel reaches past the viewer,
                 // y goes negative and the FOV exceeds 180°.
-                double y = result / 2.0 + result * Math.Cos(num3);
-                double num4 = result2 - result * Math.Sin(num3);
-                num = 2.0 * Math.Atan2(y, num4) * 180.0 / Math.PI;
+                double farEndX = width / 2.0 + width * Math.Cos(angleRad);
+                double farEndY = distance - width * Math.Sin(angleRad);
+                computedFov = 2.0 * Math.Atan2(farEndX, farEndY) * 180.0 / Math.PI;
             }
             else if (FovCurvedRadio.IsChecked.GetValueOrDefault())
             {
-                double result4;
-                if (!TryPositive(FovRadiusBox, out result4))
+                double radius;
+                if (!TryPositive(FovRadiusBox, out radius))
                 {
                     FovCalcResult.Text = "Enter the curve radius (e.g. 1000 for 1000R), same units as width/distance.";
                     return;
                 }
                 // Same arc construction as the geometry builder, taken only at the right end
                 // point.
-                double num5 = result / 2.0 / result4;
-                double num6 = result4 * Math.Sin(num5);
-                double num7 = result4 * Math.Cos(num5) - (result4 - result2);
-                num = 2.0 * Math.Atan2(num6, num7) * 180.0 / Math.PI;
+                double halfAngle = width / 2.0 / radius;
+                double edgeX = radius * Math.Sin(halfAngle);
+                double edgeY = radius * Math.Cos(halfAngle) - (radius - distance);
+                computedFov = 2.0 * Math.Atan2(edgeX, edgeY) * 180.0 / Math.PI;
             }
             else
             {
                 // A single screen gives 2·atan((W/2)/D); for W=60 and D=80 that is about 73.7°.
-                num = 2.0 * Math.Atan2(result / 2.0, result2) * 180.0 / Math.PI;
+                computedFov = 2.0 * Math.Atan2(width / 2.0, distance) * 180.0 / Math.PI;
             }
-            if (double.IsNaN(num) || num <= 0.0)
+            if (double.IsNaN(computedFov) || computedFov <= 0.0)
             {
                 FovCalcResult.Text = "Could not compute a valid FOV from those values - check the measurements.";
                 return;
             }
             double minimum = FovSlider.Minimum;
             double maximum = FovSlider.Maximum;
-            double num8 = Math.Max(minimum, Math.Min(maximum, num));
-            FovSlider.Value = num8;
+            double appliedFov = Math.Max(minimum, Math.Min(maximum, computedFov));
+            FovSlider.Value = appliedFov;
             // The clamp note appears only when the applied value is more than half a degree from
             // the computed one.
-            string text2 = ((Math.Abs(num8 - num) > 0.5) ? string.Format(" (clamped to the {0:F0}-{1:F0}° slider range)", minimum, maximum) : string.Empty);
-            FovCalcResult.Text = string.Format("Computed FOV = {0:F1}° — applied {1:F1}°{2}.", num, num8, text2);
+            string clampNote = ((Math.Abs(appliedFov - computedFov) > 0.5) ? string.Format(" (clamped to the {0:F0}-{1:F0}° slider range)", minimum, maximum) : string.Empty);
+            FovCalcResult.Text = string.Format("Computed FOV = {0:F1}° — applied {1:F1}°{2}.", computedFov, appliedFov, clampNote);
             // Saving here also persists the inputs and applies the layout FOV through the plugin.
             SaveFovCalc();
         }
@@ -400,8 +400,8 @@ namespace RendaTro.UI
             }
             // A comma becomes a decimal point and invariant culture is used, so "60,5" reads as
             // 60.5 in any locale; "1,000" reads as 1.
-            string text = (box.Text ?? string.Empty).Trim().Replace(',', '.');
-            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+            string normalizedText = (box.Text ?? string.Empty).Trim().Replace(',', '.');
+            if (double.TryParse(normalizedText, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             {
                 return value > 0.0;
             }
@@ -419,8 +419,8 @@ namespace RendaTro.UI
             {
                 return false;
             }
-            string text = (box.Text ?? string.Empty).Trim().Replace(',', '.');
-            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+            string normalizedText = (box.Text ?? string.Empty).Trim().Replace(',', '.');
+            return double.TryParse(normalizedText, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         }
 
         /// <summary>
@@ -527,50 +527,50 @@ namespace RendaTro.UI
         /// </summary>
         private List<(string Key, string Label, Color Colour, List<string> HeadKeys)> BuildPlaceables()
         {
-            List<(string, string, Color, List<string>)> list = new List<(string, string, Color, List<string>)>();
+            List<(string, string, Color, List<string>)> placeables = new List<(string, string, Color, List<string>)>();
             if (!_plugin.SimuLight.IsTakenOver)
             {
-                return list;
+                return placeables;
             }
             Dictionary<string, Color> colors = BuildColorMap();
-            foreach (SegmentGroup item in _plugin.Settings.Groups.OrderBy((SegmentGroup g) => g.Order))
+            foreach (SegmentGroup segmentGroup in _plugin.Settings.Groups.OrderBy((SegmentGroup g) => g.Order))
             {
                 // Members without a known zone are dropped, and a group left with none is skipped
                 // entirely.
-                List<string> list2 = (item.Members ?? new List<string>()).Where((string m) => _zones.ContainsKey(m)).ToList();
-                if (list2.Count == 0)
+                List<string> members = (segmentGroup.Members ?? new List<string>()).Where((string m) => _zones.ContainsKey(m)).ToList();
+                if (members.Count == 0)
                 {
                     continue;
                 }
-                if (item.Expanded)
+                if (segmentGroup.Expanded)
                 {
                     // Expanded members are numbered left to right by horizontal centre RX+RW/2.
                     // Each is keyed by its own zone id, for example "Front·1", "Front·2".
-                    List<string> list3 = list2.OrderBy((string m) => _zones[m].Info.RX + _zones[m].Info.RW / 2.0).ToList();
-                    for (int i = 0; i < list3.Count; i++)
+                    List<string> orderedMembers = members.OrderBy((string m) => _zones[m].Info.RX + _zones[m].Info.RW / 2.0).ToList();
+                    for (int i = 0; i < orderedMembers.Count; i++)
                     {
-                        string text = list3[i];
-                        Color value = (colors.TryGetValue(text, out var value2) ? value2 : Colors.Gray);
-                        list.Add((text, string.Format("{0}·{1}", item.Name, i + 1), value, new List<string> { text }));
+                        string memberId = orderedMembers[i];
+                        Color memberColour = (colors.TryGetValue(memberId, out var foundColour) ? foundColour : Colors.Gray);
+                        placeables.Add((memberId, string.Format("{0}·{1}", segmentGroup.Name, i + 1), memberColour, new List<string> { memberId }));
                     }
                     continue;
                 }
-                Color value3 = (colors.TryGetValue(list2[0], out var value4) ? value4 : Colors.Gray);
+                Color groupColour = (colors.TryGetValue(members[0], out var firstColour) ? firstColour : Colors.Gray);
                 // A collapsed group is keyed by its group Id and shows its first member's colour,
                 // or gray if that member has no colour.
-                list.Add((item.Id, item.Name, value3, list2));
+                placeables.Add((segmentGroup.Id, segmentGroup.Name, groupColour, members));
             }
             // Zones in no group follow in EffectIndex order, named by bar and segment index, such
             // as "B2·3".
-            foreach (ZoneVisual item2 in _zones.Values.OrderBy((ZoneVisual z) => z.Info.EffectIndex))
+            foreach (ZoneVisual zone in _zones.Values.OrderBy((ZoneVisual z) => z.Info.EffectIndex))
             {
-                if (GroupOf(item2.Info.TargetId) == null)
+                if (GroupOf(zone.Info.TargetId) == null)
                 {
-                    Color value5 = (colors.TryGetValue(item2.Info.TargetId, out var value6) ? value6 : Colors.Gray);
-                    list.Add((item2.Info.TargetId, string.Format("B{0}·{1}", item2.Info.BarIndex, item2.Info.SegIndex), value5, new List<string> { item2.Info.TargetId }));
+                    Color zoneColour = (colors.TryGetValue(zone.Info.TargetId, out var foundZoneColour) ? foundZoneColour : Colors.Gray);
+                    placeables.Add((zone.Info.TargetId, string.Format("B{0}·{1}", zone.Info.BarIndex, zone.Info.SegIndex), zoneColour, new List<string> { zone.Info.TargetId }));
                 }
             }
-            return list;
+            return placeables;
         }
 
         /// <summary>
@@ -762,19 +762,19 @@ namespace RendaTro.UI
         /// </summary>
         private void ClearPucks()
         {
-            foreach (PuckVisual value in _pucks.Values)
+            foreach (PuckVisual puck in _pucks.Values)
             {
-                value.Body.MouseLeftButtonDown -= Puck_MouseDown;
-                value.Body.MouseRightButtonUp -= Puck_RightClick;
-                PhysicalCanvas.Children.Remove(value.Body);
-                if (value.Pointer != null)
+                puck.Body.MouseLeftButtonDown -= Puck_MouseDown;
+                puck.Body.MouseRightButtonUp -= Puck_RightClick;
+                PhysicalCanvas.Children.Remove(puck.Body);
+                if (puck.Pointer != null)
                 {
-                    PhysicalCanvas.Children.Remove(value.Pointer);
+                    PhysicalCanvas.Children.Remove(puck.Pointer);
                 }
-                if (value.RotHandle != null)
+                if (puck.RotHandle != null)
                 {
-                    value.RotHandle.MouseLeftButtonDown -= RotHandle_MouseDown;
-                    PhysicalCanvas.Children.Remove(value.RotHandle);
+                    puck.RotHandle.MouseLeftButtonDown -= RotHandle_MouseDown;
+                    PhysicalCanvas.Children.Remove(puck.RotHandle);
                 }
             }
             _pucks.Clear();
@@ -790,14 +790,14 @@ namespace RendaTro.UI
             if (!(_physW <= 0.0) && !(_physH <= 0.0) && _pucks.Count != 0)
             {
                 int count = _pucks.Count;
-                int num = 0;
-                foreach (PuckVisual value in _pucks.Values)
+                int puckIndex = 0;
+                foreach (PuckVisual puck in _pucks.Values)
                 {
-                    // num is the puck's position in _pucks enumeration order and count is the
+                    // puckIndex is the puck's position in _pucks enumeration order and count is the
                     // total; both are passed to GetPlacementOrDefault together with the key.
-                    GetPlacementOrDefault(value.Key, num, count, out var nx, out var ny);
-                    PlacePuckAt(value, nx, ny);
-                    num++;
+                    GetPlacementOrDefault(puck.Key, puckIndex, count, out var nx, out var ny);
+                    PlacePuckAt(puck, nx, ny);
+                    puckIndex++;
                 }
             }
             RedrawPuckAims();
