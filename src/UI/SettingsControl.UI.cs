@@ -67,7 +67,7 @@ namespace RendaTro.UI
                 TourConnChip.Text = devs == 0
                     ? "Looking for your lights…"
                     : (disconnected > 0 ? (devs - disconnected) + " of " + devs + " connected. The rest spread to cover the gap." : "All " + segs + " connected");
-                TourConnChip.Foreground = new SolidColorBrush(disconnected > 0 ? Color.FromRgb(0xE9, 0xA2, 0x4A) : Color.FromRgb(0xE9, 0xA2, 0x4A));
+                TourConnChip.Foreground = new SolidColorBrush(Color.FromRgb(0xE9, 0xA2, 0x4A));
             }
             // For up to 10 seconds after a capture switch, while capture
             // is not back yet, the capture text is left alone and the
