@@ -384,13 +384,10 @@ namespace RendaTro
             }
             catch (Exception ex)
             {
-                // Fails open: a dashboards failure must never take the plugin down.
-                var failed = _dashAdapter;
-                _dashAdapter = null;
+                // Fails open: a dashboards failure must never take the plugin down. StopDashboards
+                // clears and disposes what was built; the host goes too.
+                StopDashboards();
                 _dashHost = null;
-                failed?.Dispose();
-                _dashInstaller = null;
-                _dashService = null;
                 SimHub.Logging.Current.Error("[BrilaZo] Dashboards adapter: could not start: " + ex.Message);
             }
         }
